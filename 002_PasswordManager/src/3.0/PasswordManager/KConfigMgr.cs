@@ -5,7 +5,7 @@ using System.Xml;
 
 namespace PMManager
 {
-    class KConfigMgr
+    public class KConfigMgr
     {
         private XmlDocument m_objXML;
         private string m_strPath = "";
@@ -245,7 +245,7 @@ namespace PMManager
             }
         }
 
-        internal bool fnGetBooleanValue(string strTopLevelKey, string strFirstLevelKey, string strSecondLevelKey = "")
+        public bool fnGetBooleanValue(string strTopLevelKey, string strFirstLevelKey, string strSecondLevelKey = "")
         {
 
             bool ret = false;

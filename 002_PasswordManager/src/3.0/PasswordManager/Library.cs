@@ -38,19 +38,19 @@ namespace PMManager
                     string encprivategss_key = objConfig.fnGetStringValue("gss", "privategss_key", "");
                     if(!string.IsNullOrEmpty(encprivategss_key))
                     {
-                        SymmIOS.Decrypt(encprivategss_key, Constants.IOSEXCHANGE, ref privategss_key);
+                        SymmIOS.Decrypt(encprivategss_key, Constants.IOSEXCHANGE, out privategss_key);
                     }
 
                     string encprivategss_value = objConfig.fnGetStringValue("gss", "privategss_value", "");
                     if(!string.IsNullOrEmpty(encprivategss_value))
                     {
-                        SymmIOS.Decrypt(encprivategss_value, Constants.IOSEXCHANGE, ref privategss_value);
+                        SymmIOS.Decrypt(encprivategss_value, Constants.IOSEXCHANGE, out privategss_value);
                     }
 
                     string encpmkey = objConfig.fnGetStringValue("pm", "key", "");
                     if(!string.IsNullOrEmpty(encpmkey))
                     {
-                        SymmIOS.Decrypt(encpmkey, Constants.PMAPPLIANCEKEY, ref pmkey);
+                        SymmIOS.Decrypt(encpmkey, Constants.PMAPPLIANCEKEY, out pmkey);
                     }
 
                     bGSSEnableAuthentication = objConfig.fnGetBooleanValue("gss", "gssfolderauthentication", "");
@@ -63,7 +63,7 @@ namespace PMManager
                         if (!string.IsNullOrEmpty(strGSSPassword))
                         {
                             string strDecPassword = "";
-                            if (SymmIOS.Decrypt(strGSSPassword, Constants.IOSEXCHANGE, ref strDecPassword))
+                            if (SymmIOS.Decrypt(strGSSPassword, Constants.IOSEXCHANGE, out strDecPassword))
                             {
                                 strGSSPassword = strDecPassword;
                             }
@@ -462,7 +462,7 @@ namespace PMManager
                             strSecData = objReader.ReadToEnd();
                         }
                         
-                        SymmIOS.Decrypt(strSecData, strKey + pmkey, ref strData);
+                        SymmIOS.Decrypt(strSecData, strKey + pmkey, out strData);
                         bResult = true;
                     }
                     else
@@ -673,7 +673,7 @@ namespace PMManager
                                 }
 
                                 string strClearText = "";
-                                SymmIOS.Decrypt(strSecData, strKey, ref strClearText);
+                                SymmIOS.Decrypt(strSecData, strKey, out strClearText);
 
                                 if (!string.IsNullOrEmpty(strClearText))
                                 {

@@ -1,0 +1,33 @@
+using System;
+using System.Configuration;
+using System.IO;
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// Settings of the tests' own .config file, changed for one test, and temporary folders.
+    /// </summary>
+    internal static class TestSupport
+    {
+        private static readonly object m_objLock = new object();
+
+        public static void fnSetSetting(string strKey, string strValue)
+        {
+            lock (m_objLock)
+            {
+                Configuration objConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                objConfig.AppSettings.Settings.Remove(strKey);
+                objConfig.AppSettings.Settings.Add(strKey, strValue);
+                objConfig.Save(ConfigurationSaveMode.Modified);
+                ConfigurationManager.RefreshSection("appSettings");
+            }
+        }
+
+        public static string fnNewFolder(string strName)
+        {
+            string strFolder = Path.Combine(Path.GetTempPath(), "backend-tests", strName + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(strFolder);
+            return strFolder;
+        }
+    }
+}
