@@ -10,7 +10,6 @@ using Newtonsoft.Json.Linq;
 using ConfigReader;
 using MongoDB.Driver;
 using MongoDB.Bson;
-using GalaxkeyCore;
 
 namespace CollabService
 {

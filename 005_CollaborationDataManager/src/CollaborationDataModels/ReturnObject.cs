@@ -9,7 +9,7 @@ namespace CollabService
         public string Message;
         public Object Data;
 
-        public ReturnObject(bool strStatus, string strMsg, Object objData)
+        public ReturnObject(bool strStatus, string strMsg = "", Object objData = null)
         {
             Status = strStatus;
             Message = strMsg;

@@ -14,7 +14,7 @@ namespace CollabService
             string strResponse = null;
             string strDecryptedParameter = string.Empty;
             if (KSecure.SymmIOS.Decrypt(strParameters, KSecure.Constants.IOSEXCHANGE,
-                               ref strDecryptedParameter))
+                               out strDecryptedParameter))
             {
                 switch (strCommand.ToLower())
                 {
@@ -195,7 +195,7 @@ namespace CollabService
         /// </summary>
         /// <param name="strDomainId"></param>
         /// <returns></returns>
-        internal static Boolean fnIsSettingAvailable(string strDomainId, int nIdentityType)
+        internal static Boolean fnIsSettingAvailable(string strDomainId, int nIdentityType = 0)
         {
             try
             {

@@ -5,7 +5,6 @@ using MongoDB.Bson;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 
-using CollabService.CollabRef;
 using System.IO;
 
 

@@ -54,12 +54,12 @@ namespace KHelperFunctions
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(strData));
         }
 
-        public static string fnConvertFromBase64ForUTF8(string strData)
+        public static string fnConvertFromBase64ForUTF8(this string strData)
         {
             return Encoding.UTF8.GetString(Convert.FromBase64String(strData));
         }
 
-        public static string fnConvertToBase64(byte[] bData)
+        public static string fnConvertToBase64(this byte[] bData)
         {
             return Convert.ToBase64String(bData);
         }

@@ -1,15 +1,11 @@
 using KHelperFunctions;
 using MongoDB.Driver;
-using CommunicationLayer;
 using System;
  
 using System.Data;
 using System.Linq;
 using System.Reflection;
-using CommunicationLayer.Classes;
-using CommunicationLayer.Helpers;
 using static KHelperFunctions.KHelper;
-using CollabData;
 
 namespace CollabService
 {

@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using CollabService.ConnectionHandling;
-using CollabService.Helpers;
-using CollabService.Models;
 using KHelperFunctions;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;

@@ -20,7 +20,7 @@ namespace CollaborationDataManager.CollabService
             string strCommandExecutionResult = string.Empty;
 
             string strParameter = string.Empty;
-            if (KSecure.SymmIOS.Decrypt(strParameters, KSecure.Constants.IOSEXCHANGE, ref strParameter))
+            if (KSecure.SymmIOS.Decrypt(strParameters, KSecure.Constants.IOSEXCHANGE, out strParameter))
             {
                 switch (strCommand.ToLower())
                 {
@@ -70,7 +70,7 @@ namespace CollaborationDataManager.CollabService
 
                     if (blnSuccess)
                     {
-                        if (SettingContext.fnIsSettingAvailable(domain, accountType))
+                        if (SettingContext.fnIsSettingAvailable(domain, (int)accountType))
                         {
                             if (!string.IsNullOrEmpty(domain))
                             {
@@ -171,7 +171,7 @@ namespace CollaborationDataManager.CollabService
 
                     if (blnSuccess)
                     {
-                        if (SettingContext.fnIsSettingAvailable(domain, accountType))
+                        if (SettingContext.fnIsSettingAvailable(domain, (int)accountType))
                         {
                             if (!string.IsNullOrEmpty(domain))
                             {

@@ -11,7 +11,7 @@ using System.Reflection;
 
 namespace CollabService
 {
-    public class GroupContext
+    public partial class GroupContext
     {
         #region FunctionsRelatedToPermission
 

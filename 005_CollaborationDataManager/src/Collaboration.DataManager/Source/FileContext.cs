@@ -2,13 +2,11 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Web.UI;
-using QuatefenCore;
 using KHelperFunctions;
 using MongoDB.Bson;
 using Newtonsoft.Json;
 using System.Linq;
 using System.Security.Cryptography;
-using MongoDB.Bson.IO;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 #pragma warning disable 612

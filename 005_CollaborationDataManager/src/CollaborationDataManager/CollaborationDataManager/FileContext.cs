@@ -3,11 +3,7 @@ using MongoDB.Driver;
 using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CollabActions.Constants;
-using CollabActions.Classes;
-using CollabActions.APIs.ServerAPIs.UpdateRequests;
 
-using RestAPI_v1.ZipperWithProgress;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization.Attributes;
 using MongoDB.Bson.Serialization.IdGenerators;
@@ -23,7 +19,7 @@ namespace CollabService
             string strResult = string.Empty;
             string strParam = string.Empty;
 
-            if (true == KSecure.SymmIOS.Decrypt(strParameters, KSecure.Constants.IOSEXCHANGE, ref strParam))
+            if (true == KSecure.SymmIOS.Decrypt(strParameters, KSecure.Constants.IOSEXCHANGE, out strParam))
             {
                 switch (strCommand.ToLower())
                 {
@@ -34,43 +30,43 @@ namespace CollabService
                         strResult = fnGetRootPathForFiles(strParam);
                         break;
                     case "update_file_status":
-                        if (2 == (JsonConvert.DeserializeObject(strParam) as dynamic).FileType)
+                        if (2 == (int)(JsonConvert.DeserializeObject(strParam) as dynamic).FileType)
                             strResult = fnUpdateCollabFileStatus(strParam);
                         break;
                     case "get_consumed_storage_size":
                         strResult = fnGetConsumedSize(strParam);
                         break;
                     case "get_list":
-                        if (2 == (JsonConvert.DeserializeObject(strParam) as dynamic).FileType)
+                        if (2 == (int)(JsonConvert.DeserializeObject(strParam) as dynamic).FileType)
                             strResult = fnGetCollabFileList(strParam);
 
-                        if (1 == (JsonConvert.DeserializeObject(strParam) as dynamic).FileType)
+                        if (1 == (int)(JsonConvert.DeserializeObject(strParam) as dynamic).FileType)
                             strResult = fnGetNormalFileList(strParam);
 
                         break;
                     case "add_file_init":
-                        if (2 == (JsonConvert.DeserializeObject(strParam) as dynamic).FileType)
+                        if (2 == (int)(JsonConvert.DeserializeObject(strParam) as dynamic).FileType)
                             strResult = fnAddCollabFileInit(strParam, settings);
 
-                        if (1 == (JsonConvert.DeserializeObject(strParam) as dynamic).FileType)
+                        if (1 == (int)(JsonConvert.DeserializeObject(strParam) as dynamic).FileType)
                             strResult = fnAddNormalFileInit(strParam);
 
                         break;
                     case "add_file":
                         dynamic ddQuery = JsonConvert.DeserializeObject(strParam);
-                        if (2 == ddQuery.FileType)
+                        if (2 == (int)ddQuery.FileType)
                             strResult = fnAddCollabFile(strParam, settings);
 
-                        if (1 == ddQuery.FileType)
+                        if (1 == (int)ddQuery.FileType)
                             strResult = fnAddNormalFile(strParam);
 
                         break;
                     case "download_file":
                         ddQuery = JsonConvert.DeserializeObject(strParam);
-                        if (2 == ddQuery.FileType)
+                        if (2 == (int)ddQuery.FileType)
                             strResult = fnDownloadCollabFile(strParam);
 
-                        if (1 == ddQuery.FileType)
+                        if (1 == (int)ddQuery.FileType)
                             strResult = fnDownloadNormalFile(strParam);
 
                         break;
@@ -79,24 +75,24 @@ namespace CollabService
                         break;
                     case "update_file":
                         ddQuery = JsonConvert.DeserializeObject(strParam);
-                        if (2 == ddQuery.FileType)
+                        if (2 == (int)ddQuery.FileType)
                             strResult = fnUpdateCollabFile(strParam, settings);
 
-                        if (1 == ddQuery.FileType)
+                        if (1 == (int)ddQuery.FileType)
                             strResult = fnUpdateNormalFile(strParam);
 
                         break;
                     case "delete_file_from_api":
-                        if (2 == (JsonConvert.DeserializeObject(strParam) as dynamic).FileType)
+                        if (2 == (int)(JsonConvert.DeserializeObject(strParam) as dynamic).FileType)
                             strResult = fnDeleteCollabFileFromAPI(strParam, settings);
 
                         break;
                     case "delete_file":
                         ddQuery = JsonConvert.DeserializeObject(strParam);
-                        if (2 == ddQuery.FileType)
+                        if (2 == (int)ddQuery.FileType)
                             strResult = fnDeleteCollabFile(strParam);
 
-                        if (1 == ddQuery.FileType)
+                        if (1 == (int)ddQuery.FileType)
                             strResult = fnDeleteNormalFile(strParam);
 
                         break;

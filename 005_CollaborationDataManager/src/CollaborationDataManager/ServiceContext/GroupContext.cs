@@ -4,7 +4,6 @@ using LocalString;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using System.Reflection;
-using GalaxkeyCore;
 
 namespace CollabService
 {

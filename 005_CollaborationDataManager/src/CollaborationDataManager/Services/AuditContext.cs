@@ -14,7 +14,7 @@ namespace CollabService
         {
             string strResult = "";
             string plainParameters = string.Empty;
-            if (KSecure.SymmIOS.Decrypt(strParameters, KSecure.Constants.IOSEXCHANGE, ref plainParameters))
+            if (KSecure.SymmIOS.Decrypt(strParameters, KSecure.Constants.IOSEXCHANGE, out plainParameters))
             {
                 switch (strCommand.ToLower())
                 {

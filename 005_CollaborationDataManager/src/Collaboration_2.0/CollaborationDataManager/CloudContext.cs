@@ -70,7 +70,7 @@ namespace CollabService
                     var base64EncodedBytes = System.Convert.FromBase64String(objKAuthConditionalUPNingEventArgs.m_strResultData);
                     String decoded = Encoding.UTF8.GetString(base64EncodedBytes);
                     string decrypted_doc_service_data00 = "";
-                    SymmIOS.Decrypt(decoded, Constants.IOSEXCHANGE, ref decrypted_doc_service_data00);
+                    SymmIOS.Decrypt(decoded, Constants.IOSEXCHANGE, out decrypted_doc_service_data00);
                     XmlDocument approvalDoc = new XmlDocument();
                     approvalDoc.LoadXml(decrypted_doc_service_data00);
                     XmlNode configDoc = approvalDoc.SelectSingleNode("/sc_configurations/lm");
@@ -78,7 +78,7 @@ namespace CollabService
                     {
                         string strConfig = configDoc.InnerText;
                         string decrypt_configData = "";
-                        SymmIOS.Decrypt(strConfig, Constants.IOSEXCHANGE, ref decrypt_configData);
+                        SymmIOS.Decrypt(strConfig, Constants.IOSEXCHANGE, out decrypt_configData);
                         byte[] decode_configData = System.Convert.FromBase64String(decrypt_configData);
                         string base64Decoded_configData = System.Text.Encoding.UTF8.GetString(decode_configData);
                         JObject mcjsonObj = JObject.Parse(base64Decoded_configData);
@@ -156,7 +156,7 @@ namespace CollabService
                     {
                         string configSc = configDocSc.InnerText;
                         string decrypt_configDataSc = "";
-                        SymmIOS.Decrypt(configSc, Constants.IOSEXCHANGE, ref decrypt_configDataSc);
+                        SymmIOS.Decrypt(configSc, Constants.IOSEXCHANGE, out decrypt_configDataSc);
                         byte[] decode_configDataSc = System.Convert.FromBase64String(decrypt_configDataSc);
                         string base64Decoded_configDataSc = System.Text.Encoding.UTF8.GetString(decode_configDataSc);
                         if (!String.IsNullOrEmpty(base64Decoded_configDataSc))

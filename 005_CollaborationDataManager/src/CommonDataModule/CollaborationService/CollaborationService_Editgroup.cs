@@ -1,4 +1,3 @@
-using CollaborationDataModel;
 using KHelperFunctions;
 using MongoDB.Bson;
 using MongoDB.Driver;
@@ -44,7 +43,7 @@ namespace CollabService
                         if (objIdentityConfiguration == null)
                         {
                             blnIsGroupSharingAllowed = false;
-                            strError = QuatefenCore.LocalString.DllLocalization.Failed_to_get_the_configuration_for_identity;
+                            strError = LocalString.DllLocalization.Failed_to_get_the_configuration_for_identity;
                         }
                         else
                         {
@@ -58,13 +57,13 @@ namespace CollabService
                                         if (objMembers[0].ManageMembers == false)
                                         {
                                             blnIsGroupSharingAllowed = false;
-                                            strError = QuatefenCore.LocalString.DllLocalization.Group_can_be_edited_by_its_owner_only;
+                                            strError = LocalString.DllLocalization.Group_can_be_edited_by_its_owner_only;
                                         }
                                     }
                                     else
                                     {
                                         blnIsGroupSharingAllowed = false;
-                                        strError = QuatefenCore.LocalString.DllLocalization.Group_can_be_edited_by_its_owner_only;
+                                        strError = LocalString.DllLocalization.Group_can_be_edited_by_its_owner_only;
                                     }
                                 }
                             }
@@ -93,7 +92,7 @@ namespace CollabService
                                         {
                                             strDomains = strDomains.TrimEnd(',');
                                             blnIsGroupSharingAllowed = false;
-                                            strError = string.Format(QuatefenCore.LocalString.DllLocalization.Sharing_doc_with_domains_prohibited_statement, strDomains);
+                                            strError = string.Format(LocalString.DllLocalization.Sharing_doc_with_domains_prohibited_statement, strDomains);
                                         }
                                     }
                                 }
@@ -106,7 +105,7 @@ namespace CollabService
                         if (string.IsNullOrEmpty(objGroup.KeyGXK))
                         {
                             blnIsGroupSharingAllowed = false;
-                            strError = QuatefenCore.LocalString.DllLocalization.Unable_to_update_Workspace;
+                            strError = LocalString.DllLocalization.Unable_to_update_Workspace;
                             KHelper.fnCaptureExceptionToLogs(GetType().FullName, "Application", System.Reflection.MethodBase.GetCurrentMethod().ToString(), null, "In the fnEditGroup the KeyGXK is not present for the workspace:" + objGroup.Name + " with id:" + objGroup.Id, "");
                         }
                     }
@@ -300,13 +299,13 @@ namespace CollabService
                                                 }
                                                 else
                                                 {
-                                                    objReturn = new ReturnObject(false, QuatefenCore.LocalString.DllLocalization.group_folder_not_found_Failed_to_rename, null);
+                                                    objReturn = new ReturnObject(false, LocalString.DllLocalization.group_folder_not_found_Failed_to_rename, null);
                                                     KHelper.fnCaptureInfoToLogs(GetType().FullName + Environment.NewLine + System.Reflection.MethodBase.GetCurrentMethod().ToString() + Environment.NewLine + "Error : The group folder was not found. Failed to rename. Group name: " + objGroup.Name, false, "");
                                                 }
                                             }
                                             else
                                             {
-                                                objReturn = new ReturnObject(false, QuatefenCore.LocalString.DllLocalization.operation_failed_please_try_again_later, null);
+                                                objReturn = new ReturnObject(false, LocalString.DllLocalization.operation_failed_please_try_again_later, null);
                                                 KHelper.fnCaptureInfoToLogs(GetType().FullName + Environment.NewLine + System.Reflection.MethodBase.GetCurrentMethod().ToString() + Environment.NewLine + "Error : The operation was not acknowledged", false, "");
                                             }
 
@@ -319,19 +318,19 @@ namespace CollabService
                                         {
                                             if (blnIsGroupSharingAllowed)
                                             {
-                                                objReturn = new ReturnObject(false, QuatefenCore.LocalString.DllLocalization.Failed_to_update_group, null);
+                                                objReturn = new ReturnObject(false, LocalString.DllLocalization.Failed_to_update_group, null);
                                                 KHelper.fnCaptureInfoToLogs(GetType().FullName + Environment.NewLine + System.Reflection.MethodBase.GetCurrentMethod().ToString() + Environment.NewLine + "Error : Group is either deleted or updating, Group Name : " + objGroup.Name, false, "");
                                             }
                                             else
                                             {
-                                                objReturn = new ReturnObject(false, QuatefenCore.LocalString.DllLocalization.Failed_to_update_group, null);
+                                                objReturn = new ReturnObject(false, LocalString.DllLocalization.Failed_to_update_group, null);
                                                 KHelper.fnCaptureInfoToLogs(GetType().FullName + Environment.NewLine + System.Reflection.MethodBase.GetCurrentMethod().ToString() + Environment.NewLine + "Error : Failed to update group on cloud. Error :" + cloudContext.Error + ", Group Name : " + objGroup.Name, false, "");
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        objReturn = new ReturnObject(false, QuatefenCore.LocalString.DllLocalization.Group_already_exists + objGroup.Owner, null);
+                                        objReturn = new ReturnObject(false, LocalString.DllLocalization.Group_already_exists + objGroup.Owner, null);
                                         KHelper.fnCaptureInfoToLogs(GetType().FullName + Environment.NewLine + System.Reflection.MethodBase.GetCurrentMethod().ToString() + Environment.NewLine + "Error : Group with same name already exists, Group : " + objGroup.Name + " for " + objGroup.Owner, false, "");
                                     }
                                 }
@@ -350,7 +349,7 @@ namespace CollabService
                                     {
                                         strNullErrorMsg += "Identity is empty;";
                                     }
-                                    objReturn = new ReturnObject(false, QuatefenCore.LocalString.DllLocalization.Failed_to_edit_group, null);
+                                    objReturn = new ReturnObject(false, LocalString.DllLocalization.Failed_to_edit_group, null);
                                     KHelper.fnCaptureInfoToLogs(GetType().FullName + Environment.NewLine + System.Reflection.MethodBase.GetCurrentMethod().ToString() + Environment.NewLine + "Error : "+ strNullErrorMsg, false, "");
                                 }
 
@@ -358,13 +357,13 @@ namespace CollabService
                             }
                             else
                             {
-                                objReturn = new ReturnObject(false, QuatefenCore.LocalString.DllLocalization.Failed_to_edit_group + QuatefenCore.LocalString.DllLocalization.Settings_not_available_for_this_domain + " " + strDomainId, null);
+                                objReturn = new ReturnObject(false, LocalString.DllLocalization.Failed_to_edit_group + LocalString.DllLocalization.Settings_not_available_for_this_domain + " " + strDomainId, null);
                                 KHelper.fnCaptureInfoToLogs(GetType().FullName + Environment.NewLine + System.Reflection.MethodBase.GetCurrentMethod().ToString() + Environment.NewLine + "Error : Settings not available for this domain " + strDomainId, false, "");
                             }
                         }
                         else
                         {
-                            objReturn = new ReturnObject(false, QuatefenCore.LocalString.DllLocalization.Cannot_edit_group_with_this_name, null);
+                            objReturn = new ReturnObject(false, LocalString.DllLocalization.Cannot_edit_group_with_this_name, null);
                             KHelper.fnCaptureInfoToLogs(GetType().FullName + Environment.NewLine + System.Reflection.MethodBase.GetCurrentMethod().ToString() + Environment.NewLine + "Error : Cannot edit group with this name, Name : " + objGroup.Name, false, "");
                         }
                     }
@@ -375,14 +374,14 @@ namespace CollabService
                 }
                 else
                 {
-                    objReturn = new ReturnObject(false, QuatefenCore.LocalString.DllLocalization.Failed_to_edit_group, null);
+                    objReturn = new ReturnObject(false, LocalString.DllLocalization.Failed_to_edit_group, null);
                     KHelper.fnCaptureInfoToLogs(GetType().FullName + Environment.NewLine + System.Reflection.MethodBase.GetCurrentMethod().ToString() + Environment.NewLine + "Could not parse the parameters" + Environment.NewLine + parameters, false, "");
                 }
             }
             catch (Exception ex)
             {
 
-                objReturn = new ReturnObject(false, QuatefenCore.LocalString.DllLocalization.Failed_to_edit_group, "");
+                objReturn = new ReturnObject(false, LocalString.DllLocalization.Failed_to_edit_group, "");
                 KHelper.fnCaptureExceptionToLogs(GetType().FullName, "Application", System.Reflection.MethodBase.GetCurrentMethod().ToString(), ex, "", "");
 
             }

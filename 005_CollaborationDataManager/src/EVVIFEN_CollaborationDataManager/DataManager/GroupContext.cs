@@ -5,7 +5,6 @@ using System.Text;
 using MongoDB.Driver;
 using KHelperFunctions;
 using System.IO.Compression;
-using KGX.H2;
 using System.Linq;
 using System.IO;
 using Newtonsoft.Json;

@@ -1,12 +1,10 @@
 using System;
 using System.Linq;
 using MongoDB.Bson;
-using MongoDB.Bson.IO;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Bson;
 using CommunicationLayer_GWPAuth;
-using GalaxkeyCore;
 namespace CollabService
 {
     public partial class FileContext

@@ -1,4 +1,3 @@
-using Quatefen_HelperFunctions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using MongoDB.Bson;
@@ -9,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using QuatefenCore;
 using CollaborationDataManager.CollabService;
 
 namespace CollabService

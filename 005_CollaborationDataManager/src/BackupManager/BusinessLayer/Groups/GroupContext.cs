@@ -21,7 +21,7 @@ namespace CollabService
         {
             string strResult;
             string strOutVal = string.Empty;
-            if (KSecure.SymmIOS.Decrypt(strParameters, KSecure.Constants.IOSEXCHANGE, ref strOutVal))
+            if (KSecure.SymmIOS.Decrypt(strParameters, KSecure.Constants.IOSEXCHANGE, out strOutVal))
             {
                 switch (strCommand.ToLower())
                 {
@@ -71,7 +71,7 @@ namespace CollabService
         {
             ReturnObject objReturn = null;
             string strOutVal = string.Empty;
-            if (KSecure.SymmIOS.Decrypt(strParameters, KSecure.Constants.IOSEXCHANGE, ref strOutVal))
+            if (KSecure.SymmIOS.Decrypt(strParameters, KSecure.Constants.IOSEXCHANGE, out strOutVal))
             {
                 switch (strCommand.ToLower())
                 {

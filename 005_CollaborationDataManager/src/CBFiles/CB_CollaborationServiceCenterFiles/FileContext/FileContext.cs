@@ -2,18 +2,10 @@ using System;
 using System.Collections.Generic;
 using MongoDB.Driver;
 using MongoDB.Bson;
-using CBCore.CBLogger;
-using CMSServices.CBCMS;
 using System.Collections.Concurrent;
-using CoreSerialization;
 using MongoDB.Bson.Serialization.Attributes;
-using CDCollate;
-using CDBusinessObjects.NSCDFileCategory;
-using CDBusinessObjects.NSCDFileSubcategory;
-using Galaxkey.Core.Configuration;
 using MongoDB.Driver.Core.Events;
 using System.Web;
-using Fenbevo.Logger.Log;
 using ConfigReader;
 
 namespace CollabService

@@ -7,7 +7,6 @@ using MongoDB.Driver;
 using Newtonsoft.Json;
 using CommunicationLayer_GWPAuth;
 using System.Reflection;
-using CollabServiceDataLayer;
 
 namespace CollabService
 {

@@ -1,5 +1,4 @@
 using CommunicationLayer_GWPAuth;
-using QuatefenCore;
 using KHelperFunctions;
 using LocalString;
 using MongoDB.Bson;
@@ -12,7 +11,7 @@ using System.Web;
 
 namespace CollabService
 {
-    public class GroupContext
+    public partial class GroupContext
     {
         private static bool fnIsWithinFolder(string basePath, string candidatePath)
         {

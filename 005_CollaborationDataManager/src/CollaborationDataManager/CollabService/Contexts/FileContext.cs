@@ -1,6 +1,4 @@
-using CollaborationDataManager.ModelConstants;
 using ConfigReader;
-using KloudFileSysLib;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Newtonsoft.Json;
@@ -10,7 +8,7 @@ using System.Web;
 
 namespace CollabService
 {
-    public class FileContext
+    public partial class FileContext
     {
 
         private string fnDownloadFolder(string strParameters, MongoClientSettings setting = null)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 
-using CommunicationLayer.Authentication;
-using CommunicationLayer.QuatefenCore;
 
 using KHelperFunctions;
 
@@ -12,7 +10,6 @@ using MongoDB.Driver;
 
 using Newtonsoft.Json;
 using LocalString;
-using ConfigReaderUtil;
 
 namespace CollabService
 {
@@ -138,7 +135,7 @@ namespace CollabService
                                             {
                                                 //retive files which are only in approved status
 
-                                                List<FileDoc> lstReviewFiles = objFileCollection.AsQueryable().Where(file => (file.GroupId == group.Id && file.FileType == (int)FileDoc.Type.File && file.FullPath.StartsWith(strPath) && file.review_status == (int)FileDoc.ReviewStatus.Approved && file.CurrentStatus != (int)FileDoc.Status.Deleted)).ToList();
+                                                List<FileDoc> lstReviewFiles = objFileCollection.AsQueryable().Where(file => (file.GroupId == group.Id && file.FileType == 2 && file.FullPath.StartsWith(strPath) && file.review_status == 1 && file.CurrentStatus != 4)).ToList();
                                                 if (lstReviewFiles.Count > 0)
                                                 {
                                                     GroupFilesDoc objGroupFilesDoc = new GroupFilesDoc() { FilesInGroup = lstReviewFiles, GroupInfo = group };
@@ -155,7 +152,7 @@ namespace CollabService
                                                             for (int j = 0; j < fileSplitResult.Length; j++)
                                                             {
                                                                 strPartialPath = strPartialPath + fileSplitResult[j] + "\\";
-                                                                List<FileDoc> lstAbstractFiles = objFileCollection.AsQueryable().Where(file => (file.GroupId == group.Id && file.FileType == (int)FileDoc.Type.File && file.FullPath.ToLower() == strPartialPath.ToLower() && file.CurrentStatus != (int)FileDoc.Status.Deleted)).ToList();
+                                                                List<FileDoc> lstAbstractFiles = objFileCollection.AsQueryable().Where(file => (file.GroupId == group.Id && file.FileType == 2 && file.FullPath.ToLower() == strPartialPath.ToLower() && file.CurrentStatus != 4)).ToList();
                                                                 if (lstAbstractFiles.Count > 0)
                                                                 {
                                                                     GroupFilesDoc objAbstractFilesDoc = new GroupFilesDoc() { FilesInGroup = lstAbstractFiles, GroupInfo = group };
@@ -169,7 +166,7 @@ namespace CollabService
                                             else
                                             {
                                                 //Should only read files -don't use recursion take file directory list
-                                                List<FileDoc> lstReviewFiles = objFileCollection.AsQueryable().Where(file => (file.GroupId == group.Id && file.FileType == (int)FileDoc.Type.File && file.FullPath.StartsWith(strPath) && file.CurrentStatus != (int)FileDoc.Status.Deleted)).ToList();
+                                                List<FileDoc> lstReviewFiles = objFileCollection.AsQueryable().Where(file => (file.GroupId == group.Id && file.FileType == 2 && file.FullPath.StartsWith(strPath) && file.CurrentStatus != 4)).ToList();
                                                 GroupFilesDoc objGroupFilesDoc = new GroupFilesDoc() { FilesInGroup = lstReviewFiles, GroupInfo = group };
                                                 lstObjGroupFiles.Add(objGroupFilesDoc);
                                             }
@@ -180,7 +177,7 @@ namespace CollabService
                                         else
                                         {
                                             #region SSO Domain
-                                            List<FileDoc> lstReviewFiles = objFileCollection.AsQueryable().Where(file => (file.GroupId == group.Id && file.FileType == (int)FileDoc.Type.File && file.FullPath.StartsWith(strPath))).ToList();
+                                            List<FileDoc> lstReviewFiles = objFileCollection.AsQueryable().Where(file => (file.GroupId == group.Id && file.FileType == 2 && file.FullPath.StartsWith(strPath))).ToList();
                                             try
                                             {
                                                 List<string> lstDuplicateFileList = lstReviewFiles.GroupBy(x => x.FullPath).Where(g => g.Count() > 1).Select(y => y.Key).ToList();
@@ -193,7 +190,7 @@ namespace CollabService
                                                         string strDuplicatePath = lstDuplicateFileList[i];
                                                         if (strDuplicatePath.EndsWith("\\"))
                                                         {
-                                                            List<FileDoc> lstDuplicateFiles = lstReviewFiles.AsQueryable().Where(file => (file.FullPath.ToLower() == strDuplicatePath.ToLower() && file.CurrentStatus != (int)FileDoc.Status.Deleted)).ToList();
+                                                            List<FileDoc> lstDuplicateFiles = lstReviewFiles.AsQueryable().Where(file => (file.FullPath.ToLower() == strDuplicatePath.ToLower() && file.CurrentStatus != 4)).ToList();
                                                             if (lstDuplicateFiles.Count > 0)
                                                             {
                                                                 bIsFilePath = true;
@@ -201,7 +198,7 @@ namespace CollabService
                                                             }
                                                         }
                                                         
-                                                        List<FileDoc> lstDeletedFiles = lstReviewFiles.AsQueryable().Where(file => (file.FullPath.ToLower() == strDuplicatePath.ToLower() && file.CurrentStatus == (int)FileDoc.Status.Deleted)).ToList();
+                                                        List<FileDoc> lstDeletedFiles = lstReviewFiles.AsQueryable().Where(file => (file.FullPath.ToLower() == strDuplicatePath.ToLower() && file.CurrentStatus == 4)).ToList();
                                                         if(lstDeletedFiles != null && lstDeletedFiles.Count > 0)
                                                         {
                                                             List<FileDoc> objListDelOrder = lstDeletedFiles.OrderByDescending(file => file.ModifiedOn).ToList();

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using MongoDB.Driver;
-using MongoDB.Driver.GridFS;
 using MongoDB.Bson;
 using KHelperFunctions;
 using Newtonsoft.Json;
@@ -42,9 +41,9 @@ namespace CollabService
                         {
                             //Get the files
                             string strDomainNameWithUnderscore = string.Empty;
-                            if (intIdenType == Convert.ToInt32(CommunicationLayer.GWPAuth.auth.eAccountType.ActiveDirectory))
+                            if (intIdenType == 1)
                                 strDomainNameWithUnderscore = "individual_users_db";
-                            else if (intIdenType == Convert.ToInt32(CommunicationLayer.GWPAuth.auth.eAccountType.Google) || intIdenType == Convert.ToInt32(CommunicationLayer.GWPAuth.auth.eAccountType.Facebook))
+                            else if (intIdenType == 2 || intIdenType == 0)
                                 strDomainNameWithUnderscore = strDomainID.Replace('.', '_');
 
                             if (setting == null)
@@ -69,7 +68,7 @@ namespace CollabService
                                 fnIndexGroupForTopLevelfolders(strDomainID, intIdenType, group);
                             }
 
-                            if (intIdenType != Convert.ToInt32(CommunicationLayer.GWPAuth.auth.eAccountType.Google))
+                            if (intIdenType != 2)
                             {
                                 bool IsMemberReviewer = false;
 

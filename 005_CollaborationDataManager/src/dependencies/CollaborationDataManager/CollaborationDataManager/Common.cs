@@ -5,6 +5,9 @@ namespace CollaborationDataManager.CollabService
 {
     public class Common
     {
+        public enum IdentityType { organization = 0, user = 1 }
+        public enum E_FileStatus { CheckedIn = 1 }
+
         public static string fnGetPhysicalFolderPath(GroupDoc objDocument)
         {
             string strPath = objDocument.Name;

@@ -1,7 +1,4 @@
-using CommunicationLayer;
-using CommunicationLayer.Collaboration;
 using ConfigReader;
-using Quatefen_Core.Common;
 using KHelperFunctions;
 using MongoDB.Bson;
 using MongoDB.Driver;
@@ -11,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using CommunicationLayer_GWPAuth;
-using Quatefen_Core.Common.GWP;
 using System.Security.Policy;
 using Newtonsoft.Json.Linq;
 using System.Reflection;
