@@ -12,7 +12,7 @@ namespace SolbeNia
     {
         public SolbeNia()
         {
-            Threshold = 50.0f;
+            Threshold = 0.5f;
         }
 
         public static bool IsInitialized { get; set; }

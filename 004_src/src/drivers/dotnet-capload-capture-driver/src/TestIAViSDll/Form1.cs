@@ -123,11 +123,11 @@ namespace TestIAViSDll
                                             allCategoriestoScanFor += ",";
                                         }
                                     }
-                                    //Allocating 6 floats for recieving scores
-                                    int nSizeOfFLoats_To_Return = 6;
+                                    //Allocating one float per category for recieving scores
+                                    int nSizeOfFLoats_To_Return = categories.Length;
                                     float[] fScores = new float[nSizeOfFLoats_To_Return];
                                     IntPtr pnScores = Marshal.AllocHGlobal(nSizeOfFLoats_To_Return * 4);
-                                    float fThresHold = 50.0f;
+                                    float fThresHold = 0.5f;
                                     //Do the scanning
                                     string detector_results = CSharpInterOp.ScanImage(pnImageBuffer, ulMemoryToAllocate, nImageWidth, nImageHeight, allCategoriestoScanFor, pnScores, fThresHold);
                                     Console.WriteLine("{0}", detector_results);

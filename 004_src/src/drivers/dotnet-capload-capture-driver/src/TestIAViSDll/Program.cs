@@ -1,0 +1,10 @@
+namespace TestIAViSDll
+{
+    static class Program
+    {
+        static void Main()
+        {
+            new Form1().scanImage();
+        }
+    }
+}
