@@ -237,7 +237,7 @@ namespace PMManager
                         "<priority value=\"DEBUG\" /><appender-ref ref=\"QuatefenSyslogAppender\" />" +
                         "</root></log4net>";
 
-                    File.WriteAllText(m_strPath.Substring(0, m_strPath.LastIndexOf("\\")) + "\\Log4Net.config.xml", strLog4NetXML);
+                    File.WriteAllText(Path.Combine(Path.GetDirectoryName(m_strPath), "Log4Net.config.xml"), strLog4NetXML);
                 }
             }
             catch (Exception)

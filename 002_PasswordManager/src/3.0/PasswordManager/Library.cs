@@ -26,8 +26,8 @@ namespace PMManager
             try
             {
                 string strApplianceFolder = ConfigReader.ConfigReader.fnReadWebConfigData("appliancefolder");
-                if (!strApplianceFolder.EndsWith("\\"))
-                    strApplianceFolder += "\\";
+                if (!strApplianceFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    strApplianceFolder += Path.DirectorySeparatorChar;
 
                 string strConfigData = strApplianceFolder + "QuatefenConfig.xml";
                 if(File.Exists(strConfigData))
@@ -89,8 +89,8 @@ namespace PMManager
             try
             {
                 string strApplianceFolder = ConfigReader.ConfigReader.fnReadWebConfigData("appliancefolder");
-                if (!strApplianceFolder.EndsWith("\\"))
-                    strApplianceFolder += "\\";
+                if (!strApplianceFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    strApplianceFolder += Path.DirectorySeparatorChar;
 
                 string strConfigData = strApplianceFolder + "QuatefenConfig.xml";
                 if(File.Exists(strConfigData))
@@ -121,8 +121,8 @@ namespace PMManager
             try
             {
                 string strApplianceFolder = ConfigReader.ConfigReader.fnReadWebConfigData("appliancefolder");
-                if (!strApplianceFolder.EndsWith("\\"))
-                    strApplianceFolder += "\\";
+                if (!strApplianceFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    strApplianceFolder += Path.DirectorySeparatorChar;
 
                 string strConfigData = strApplianceFolder + "QuatefenConfig.xml";
                 if (File.Exists(strConfigData))
@@ -152,8 +152,8 @@ namespace PMManager
             try
             {
                 string strApplianceFolder = ConfigReader.ConfigReader.fnReadWebConfigData("appliancefolder");
-                if (!strApplianceFolder.EndsWith("\\"))
-                    strApplianceFolder += "\\";
+                if (!strApplianceFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    strApplianceFolder += Path.DirectorySeparatorChar;
 
                 string strConfigData = strApplianceFolder + "QuatefenConfig.xml";
                 if (File.Exists(strConfigData))
@@ -211,7 +211,7 @@ namespace PMManager
                     {
                         Directory.CreateDirectory(strPMFolder);
                     }
-                    if (!Directory.Exists(strUserName))
+                    if (!Directory.Exists(strUserFolder))
                     {
                         Directory.CreateDirectory(strUserFolder);
                     }
@@ -265,7 +265,7 @@ namespace PMManager
                     {
                         Directory.CreateDirectory(strPMFolder);
                     }
-                    if (!Directory.Exists(strUserName))
+                    if (!Directory.Exists(strUserFolder))
                     {
                         Directory.CreateDirectory(strUserFolder);
                     }
@@ -319,7 +319,7 @@ namespace PMManager
                     {
                         Directory.CreateDirectory(strPMFolder);
                     }
-                    if (!Directory.Exists(strUserName))
+                    if (!Directory.Exists(strUserFolder))
                     {
                         Directory.CreateDirectory(strUserFolder);
                     }
@@ -447,7 +447,7 @@ namespace PMManager
                     {
                         Directory.CreateDirectory(strPMFolder);
                     }
-                    if (!Directory.Exists(strUserName))
+                    if (!Directory.Exists(strUserFolder))
                     {
                         Directory.CreateDirectory(strUserFolder);
                     }
@@ -511,7 +511,7 @@ namespace PMManager
                     {
                         Directory.CreateDirectory(strPMFolder);
                     }
-                    if (!Directory.Exists(strUserName))
+                    if (!Directory.Exists(strUserFolder))
                     {
                         Directory.CreateDirectory(strUserFolder);
                     }
@@ -575,7 +575,7 @@ namespace PMManager
                     {
                         Directory.CreateDirectory(strPMFolder);
                     }
-                    if (!Directory.Exists(strUserName))
+                    if (!Directory.Exists(strUserFolder))
                     {
                         Directory.CreateDirectory(strUserFolder);
                     }
@@ -659,7 +659,7 @@ namespace PMManager
                             {
                                 Directory.CreateDirectory(strPMFolder);
                             }
-                            if (!Directory.Exists(strUserName))
+                            if (!Directory.Exists(strUserFolder))
                             {
                                 Directory.CreateDirectory(strUserFolder);
                             }
