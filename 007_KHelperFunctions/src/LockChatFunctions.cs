@@ -19,19 +19,14 @@ using System.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ConfigReader;
-using GalaxkeyCore;
 using KSecure;
-using MongoDB.Bson;
 using MySql.Data.MySqlClient;
 using PhoneNumbers;
 using GXK;
 using System.Text.RegularExpressions;
 using System.Security.Authentication;
-using Microsoft.SqlServer.Server;
 using System.Security.Claims;
-using MongoDB.Driver;
 using System.Net.NetworkInformation;
-using Google.Authenticator;
 
 namespace KHelperFunctions
 {
@@ -320,8 +315,8 @@ namespace KHelperFunctions
         public static string fnGetMailQueueFolder()
         {
             string strApplianceFolder = ConfigReader.ConfigReader.fnReadWebConfigData("appliancefolder", "");
-            strApplianceFolder = strApplianceFolder.TrimEnd('\\');
-            strApplianceFolder = strApplianceFolder.Substring(0, strApplianceFolder.LastIndexOf('\\') + 1);
+            strApplianceFolder = strApplianceFolder.TrimEnd(Path.DirectorySeparatorChar);
+            strApplianceFolder = strApplianceFolder.Substring(0, strApplianceFolder.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
             if (!Directory.Exists(strApplianceFolder))
             {

@@ -1,9 +1,4 @@
-using AmazonMailer;
-using QuatefenCoreV2;
-using DaldeRen;
 using KSecure;
-using KXMPPRESTAPI;
-using MigrationProcessor;
 using MySql.Data.MySqlClient;
 using PhoneNumbers;
 using System;
@@ -17,7 +12,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml;
-using systemDbFunctions2;
 using static KHelperFunctions.LockChatConstants;
 
 namespace KHelperFunctions
@@ -183,7 +177,7 @@ namespace KHelperFunctions
         public static string fnGenerateJidFromEmail(string strEmail)
         {
             strEmail = strEmail.ToLower();
-            return strEmail.Replace("@", "_").Replace(" ", "\\20").Replace("\"", "\\22").Replace("&", "\\26").Replace("'", "\\27").Replace("/", "\\2f").Replace(":", "\\3a").Replace("<", "\\3c").Replace(">", "\\3e").Replace("\\", "\\5c");
+            return strEmail.Replace("\\", "\\5c").Replace("@", "_").Replace(" ", "\\20").Replace("\"", "\\22").Replace("&", "\\26").Replace("'", "\\27").Replace("/", "\\2f").Replace(":", "\\3a").Replace("<", "\\3c").Replace(">", "\\3e");
         }
 
         /// <summary>
@@ -891,7 +885,7 @@ namespace KHelperFunctions
         /// </summary>
         /// <param name="chatDetails">chat details</param>
         /// <returns>boolean</returns>
-        public static bool fnValidateChatDetails(KXMPPRESTAPI.KChatDetails chatDetails)
+        public static bool fnValidateChatDetails(KHelperFunctions.KChatDetails chatDetails)
         {
             if (chatDetails != null && !StringsAreNullOrEmpty(chatDetails.RestAPIURL, chatDetails.AdminUsername, chatDetails.AdminChatPassword))
                 return true;
@@ -1017,7 +1011,7 @@ namespace KHelperFunctions
                 string strClusterConfigFile = fnGetQuatefenConfigFilePath(strApplianceFolder);
                 if (File.Exists(strClusterConfigFile))
                 {
-                    KConfigManager.KConfigMgr objCfgMgr = new KConfigManager.KConfigMgr(strClusterConfigFile, true);
+                    PMManager.KConfigMgr objCfgMgr = new PMManager.KConfigMgr(strClusterConfigFile, true);
                     chatDetails = new KChatDetails();
                     chatDetails.ChatServerURL = KHelper.fnConvertFromBase64ForUTF8(objCfgMgr.fnGetStringValue("lockchat", "chat_server", ""));
                     chatDetails.AdminUsername = KHelper.fnConvertFromBase64ForUTF8(objCfgMgr.fnGetStringValue("lockchat", "chat_username", ""));

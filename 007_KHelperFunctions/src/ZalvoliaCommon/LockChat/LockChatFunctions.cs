@@ -11,6 +11,7 @@ using KSecure;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using static KHelperFunctions.LockChatConstants;
 
 namespace KHelperFunctions
 {
@@ -538,10 +539,10 @@ namespace KHelperFunctions
                 using (var command = new MySqlCommand(strGroupSQL, connection))
                 {
                     command.Parameters.AddWithValue("notified_action_type",
-                        (int) LockChatTaskType.RECEIVED_BUT_NOT_OPENED);
-                    command.Parameters.AddWithValue("delivered_action_type", (int) LockChatTaskType.DELIVERY_STATUS);
-                    command.Parameters.AddWithValue("read_action_type", (int) LockChatTaskType.READ_RECEIPT);
-                    command.Parameters.AddWithValue("opened_action_type", (int) LockChatTaskType.OPEN_STATUS);
+                        2);
+                    command.Parameters.AddWithValue("delivered_action_type", 3);
+                    command.Parameters.AddWithValue("read_action_type", 4);
+                    command.Parameters.AddWithValue("opened_action_type", 5);
                     command.Parameters.AddWithValue("review_id", strReviewID);
                     command.Parameters.AddWithValue("msg_to", strContactID);
 
