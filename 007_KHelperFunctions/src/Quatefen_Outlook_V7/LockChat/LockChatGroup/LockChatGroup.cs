@@ -138,7 +138,7 @@ namespace KHelperFunctions
                 strRetVal += "<created_on><![CDATA[" + m_dtCreatedOn.ToString("yyyy-MM-dd HH:mm:ss:ff") + "]]></created_on>";
                 strRetVal += "<key><![CDATA[" + this.GroupKeyGXK + "]]></key>";
 
-                strRetVal += "<pub_key><![CDATA[" + GroupPublicKey + "]]></pub_key>";
+                strRetVal += "<pub_key><![CDATA[" + (string.IsNullOrEmpty(GroupPublicKey) ? "" : KHelper.fnConvertToBase64ForUTF8(GroupPublicKey)) + "]]></pub_key>";
                 strRetVal += "<a><![CDATA[" + GroupAvatar + "]]></a>";
                 strRetVal += "<ag><![CDATA[" + GroupAvatarGXK + "]]></ag>";
                 strRetVal += "<mdt><![CDATA[" + MessageDisappearTicks + "]]></mdt>";

@@ -179,7 +179,7 @@ namespace KHelperFunctions
                     case LockChatTaskType.CHANGE_GROUP_AVATAR:
                     case LockChatTaskType.CHANGE_GROUP_DESCRIPTION:
                         {
-                            string strQuery = "SELECT * FROM lockchat_tasks WHERE additional_data=@additional_data AND lc_task_id<@lc_task_id LIMIT 1;";
+                            string strQuery = "SELECT * FROM lockchat_tasks WHERE additional_data=@additional_data AND lc_task_id<@lc_task_id ORDER BY lc_task_id DESC LIMIT 1;";
                             using (MySqlCommand command = new MySqlCommand(strQuery, connection))
                             {
                                 command.Parameters.AddWithValue("@additional_data", this.m_strAdditionalData);
