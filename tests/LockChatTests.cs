@@ -312,6 +312,9 @@ namespace BackEnd.Tests
             Assert.False(LockChatFunctions.fnCheckWhiteListForLockChatRequest("DELETE_GROUP"));
             Assert.Equal("john\\20smith_lc.test", LockChatFunctions.fnGenerateJidFromEmail("John Smith@lc.test"));
             Assert.Equal("a<b>c</b>", LockChatFunctions.fnSecureInputByRemovingScripts("a<script>alert(1)</script><b>c</b>"));
+            Assert.Equal("<img src=\"a\">", LockChatFunctions.fnSecureInputByRemovingScripts("<img src=\"a\" onerror=\"x()\">"));
+            string strXml = LockChatFunctions.fnSerializeListToXML(new List<string> { "a", "b" }, "jids");
+            Assert.Equal(new[] { "a", "b" }, LockChatFunctions.fnDeserializeToList<string>(strXml, "jids"));
         }
 
         [Fact]
