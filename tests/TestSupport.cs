@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Reflection;
 
 namespace BackEnd.Tests
 {
@@ -20,6 +21,9 @@ namespace BackEnd.Tests
                 objConfig.AppSettings.Settings.Add(strKey, strValue);
                 objConfig.Save(ConfigurationSaveMode.Modified);
                 ConfigurationManager.RefreshSection("appSettings");
+                // Mono's configuration system keeps the file it read first (RefreshSection leaves it): drop it so it is read again
+                object objSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
+                objSystem?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(objSystem, null);
             }
         }
 

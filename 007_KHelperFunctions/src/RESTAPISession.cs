@@ -407,7 +407,7 @@ namespace KHelperFunctions
             {
                 KHelper.fnCaptureInfoToLogs("Entering in to fnGenerateSessionTokenOnAppliance", false, "");
 
-                string strIndividualFolder = ConfigReader.fnReadWebConfigData("individualfolder", "") + "\\";
+                string strIndividualFolder = ConfigReader.fnReadWebConfigData("individualfolder", "") + Path.DirectorySeparatorChar;
                 string strPvtRsaPath01 = strIndividualFolder + strEmail + "_apikey.api";
                 if (!string.IsNullOrEmpty(strPvtRsaPath01) && fnIsWithinFolder(strIndividualFolder, strPvtRsaPath01) && File.Exists(strPvtRsaPath01))
                 {
@@ -531,7 +531,7 @@ namespace KHelperFunctions
                     Directory.CreateDirectory(strAPISessionFolder);
                 }
 
-                string strSessionExpiryFilePath = strAPISessionFolder + "\\SessionExpiry";
+                string strSessionExpiryFilePath = Path.Combine(strAPISessionFolder, "SessionExpiry");
 
                 if (File.Exists(strSessionExpiryFilePath))
                 {
@@ -550,7 +550,7 @@ namespace KHelperFunctions
                 File.WriteAllText(strSessionExpiryFilePath, strSessionExpiry);
 
                 // Save IP ranges to the session folder
-                string strSessionIPRangesFilePath = strAPISessionFolder + "\\IPRanges";
+                string strSessionIPRangesFilePath = Path.Combine(strAPISessionFolder, "IPRanges");
 
                 if (File.Exists(strSessionIPRangesFilePath))
                 {

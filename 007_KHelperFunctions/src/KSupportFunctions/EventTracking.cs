@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using QuatefenManagerFunctions;
-using QuatefenServices.Functions;
 using MySql.Data.MySqlClient;
 
 namespace KHelperFunctions {
@@ -856,7 +854,7 @@ namespace KHelperFunctions {
                        dr = null;
                    }
                    if (blnNewUserList) {
-                       strSQL = "UPDATE lead_lists_leads SET leadlist_id=@oldleadlist_id, date_added=@date_added, manually_removed=0, manually_added=1 WHERE leadlist_id=@leadlist_id AND lead_id=@lead_id";
+                       strSQL = "UPDATE lead_lists_leads SET leadlist_id=@leadlist_id, date_added=@date_added, manually_removed=0, manually_added=1 WHERE leadlist_id=@oldleadlist_id AND lead_id=@lead_id";
                        cmd = new MySqlCommand(strSQL, connection);
                        cmd.Parameters.AddWithValue("@oldleadlist_id", intNewUserListID);
                        if (account_type == 0) {

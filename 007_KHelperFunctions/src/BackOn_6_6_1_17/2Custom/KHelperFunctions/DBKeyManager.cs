@@ -29,9 +29,9 @@ namespace KHelperFunctions
 
             m_strKeyBasePath = ConfigReader.ConfigReader.fnReadWebConfigData("keysbasefolder", "");
             m_strKeyBasePath = m_strKeyBasePath.ToLower();
-            if (!m_strKeyBasePath.EndsWith("\\"))
+            if (!m_strKeyBasePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                m_strKeyBasePath = m_strKeyBasePath + "\\";
+                m_strKeyBasePath = m_strKeyBasePath + Path.DirectorySeparatorChar;
             }
         }
         #endregion

@@ -949,8 +949,7 @@ namespace KHelperFunctions
         {
             bool bflag = false;
             strerror = string.Empty;
-            string sfilename = Path.Combine(GdprFolderPath, "GDPR");
-            sfilename += "\\GdprCustomFields.xml";
+            string sfilename = Path.Combine(GdprFolderPath, "GdprCustomFields.xml");
             try
             {
                 KHelper.fnCaptureInfoToLogs(GdprFolderPath, false, "");
@@ -1020,7 +1019,7 @@ namespace KHelperFunctions
         {
             bool bflag = false;
             strerror = string.Empty;
-            GdprFolderPath += "\\GdprCustomFields.xml";
+            GdprFolderPath = Path.Combine(GdprFolderPath, "GdprCustomFields.xml");
             try
             {
                 KHelper.fnCaptureInfoToLogs(GdprFolderPath, false, "");
@@ -1298,7 +1297,7 @@ namespace KHelperFunctions
                                 XmlNode node = list.SelectSingleNode("name");
                                 if (node != null)
                                 {
-                                    if (node.InnerText.Equals(emailid, StringComparison.OrdinalIgnoreCase))
+                                    if (node.InnerText.Equals(name, StringComparison.OrdinalIgnoreCase))
                                     {
                                         strerror = "File already Exists";
                                         return bflag;
@@ -1886,7 +1885,7 @@ namespace KHelperFunctions
                                 XmlNode node = list.SelectSingleNode("companyname");
                                 if (node != null)
                                 {
-                                    if (node.InnerText.Equals(emailid, StringComparison.OrdinalIgnoreCase))
+                                    if (node.InnerText.Equals(name, StringComparison.OrdinalIgnoreCase))
                                     {
                                         strerror = "company already exists";
                                         return bflag;
