@@ -1,12 +1,19 @@
 -- 007 GDPR, REST API sessions, 2FA, event tracking: the tables their SQL uses, with only the columns it uses.
--- keysdata, user_master, keyfiles and r_retail_users_keys are shared with other parts: columns used here only.
-CREATE TABLE IF NOT EXISTS keysdata (keys_id BIGINT AUTO_INCREMENT PRIMARY KEY, email VARCHAR(255), corporate_id BIGINT,
-  key_type INT, status VARCHAR(50), invites_sent INT, invited_by_keys_id BIGINT, created DATETIME, decryptionkey VARCHAR(255));
-CREATE TABLE IF NOT EXISTS user_master (user_master_id BIGINT AUTO_INCREMENT PRIMARY KEY, loginid VARCHAR(255), name VARCHAR(255),
-  phone1 VARCHAR(50), ip VARCHAR(64));
-CREATE TABLE IF NOT EXISTS r_retail_users_keys (keys_id BIGINT, user_master_id BIGINT);
-CREATE TABLE IF NOT EXISTS keyfiles (keyfiles_id BIGINT AUTO_INCREMENT PRIMARY KEY, email VARCHAR(255), relative_path VARCHAR(1024), data LONGBLOB);
-CREATE TABLE IF NOT EXISTS temporary_hold (keys_id BIGINT, temporary_reference VARCHAR(255));
+-- keysdata, user_master, keyfiles, r_retail_users_keys and temporary_hold are shared with other parts: made if missing,
+-- then given the columns used here (whichever file made them first).
+CREATE TABLE IF NOT EXISTS keysdata (keys_id BIGINT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE keysdata ADD COLUMN IF NOT EXISTS email VARCHAR(255), ADD COLUMN IF NOT EXISTS corporate_id BIGINT,
+  ADD COLUMN IF NOT EXISTS key_type INT, ADD COLUMN IF NOT EXISTS status VARCHAR(50), ADD COLUMN IF NOT EXISTS invites_sent INT,
+  ADD COLUMN IF NOT EXISTS invited_by_keys_id BIGINT, ADD COLUMN IF NOT EXISTS created DATETIME, ADD COLUMN IF NOT EXISTS decryptionkey VARCHAR(255);
+CREATE TABLE IF NOT EXISTS user_master (user_master_id BIGINT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE user_master ADD COLUMN IF NOT EXISTS loginid VARCHAR(255), ADD COLUMN IF NOT EXISTS name VARCHAR(255),
+  ADD COLUMN IF NOT EXISTS phone1 VARCHAR(50), ADD COLUMN IF NOT EXISTS ip VARCHAR(64);
+CREATE TABLE IF NOT EXISTS r_retail_users_keys (keys_id BIGINT);
+ALTER TABLE r_retail_users_keys ADD COLUMN IF NOT EXISTS user_master_id BIGINT;
+CREATE TABLE IF NOT EXISTS keyfiles (keyfiles_id BIGINT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE keyfiles ADD COLUMN IF NOT EXISTS email VARCHAR(255), ADD COLUMN IF NOT EXISTS relative_path VARCHAR(1024), ADD COLUMN IF NOT EXISTS data LONGBLOB;
+CREATE TABLE IF NOT EXISTS temporary_hold (keys_id BIGINT);
+ALTER TABLE temporary_hold ADD COLUMN IF NOT EXISTS temporary_reference VARCHAR(255);
 CREATE TABLE IF NOT EXISTS api_session (api_session_id BIGINT AUTO_INCREMENT PRIMARY KEY, keyfiles_id BIGINT, data LONGTEXT,
   lic_details LONGTEXT, timeout VARCHAR(20), ipranges TEXT, expiry DATETIME, created DATETIME, modified DATETIME);
 CREATE TABLE IF NOT EXISTS licensing_configuration (corporate_id BIGINT, keys_id BIGINT, configuration LONGTEXT);

@@ -21,9 +21,9 @@ namespace BackEnd.Tests
                 objConfig.AppSettings.Settings.Add(strKey, strValue);
                 objConfig.Save(ConfigurationSaveMode.Modified);
                 ConfigurationManager.RefreshSection("appSettings");
-                // Mono's configuration system keeps the file it read first (RefreshSection leaves it): drop it so it is read again
+                // Mono's configuration system keeps the file it read first (RefreshSection leaves it): hand it the new one
                 object objSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
-                objSystem?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(objSystem, null);
+                objSystem?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(objSystem, objConfig);
             }
         }
 
