@@ -92,7 +92,8 @@ namespace CollabService
                 }
                 colFiles.UpdateOne(f => f.Id == strFileId, update);
                 FileDoc objNew = colFiles.AsQueryable().Where(f => f.Id == strFileId).First();
-                fnAudit(db, setting, bUpdate ? "update_file" : "add_file", objNew.ToJson(), bUpdate ? objFile.ToJson() : "", strIdentity);
+                if (!bAutoSave)
+                    fnAudit(db, setting, bUpdate ? "update_file" : "add_file", objNew.ToJson(), bUpdate ? objFile.ToJson() : "", strIdentity);
                 bDone = true;
                 objReturn = new ReturnObject(true, null, objNew);
             }
@@ -466,7 +467,7 @@ namespace CollabService
                 var colFiles = db.GetCollection<FileDoc>("Files");
                 string strRoot = CollabConstants.fnGetRootFolderPathFor(db.DatabaseNamespace.DatabaseName);
                 string strZip = fnGetCollabPhysicalPath(strRoot, strDomainId, objGroup, objFile.FullPath);
-                string strFolder = objFile.FullPath.Substring(0, objFile.FullPath.Length - Path.GetExtension(objFile.FullPath).Length) + "\\";
+                string strFolder = objFile.FullPath.Substring(0, objFile.FullPath.Length - Path.GetExtension(fnDiskPath(objFile.FullPath)).Length) + "\\";
                 string strTo = fnGetCollabPhysicalPath(strRoot, strDomainId, objGroup, strFolder);
                 if (objFile.FullPath.EndsWith("\\") || !File.Exists(strZip))
                     return fnReturn(new ReturnObject(false, LocalString.DllLocalization.File_does_not_exist_at_specified_path));
