@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Reflection;
 
 namespace BackEnd.Tests
 {
@@ -20,6 +21,15 @@ namespace BackEnd.Tests
                 objConfig.AppSettings.Settings.Add(strKey, strValue);
                 objConfig.Save(ConfigurationSaveMode.Modified);
                 ConfigurationManager.RefreshSection("appSettings");
+                // Mono: RefreshSection keeps the configuration it loaded, and the first use of System.Web (HttpUtility) puts in
+                // its web configuration system, which has no appSettings outside a web site: put a fresh client one back
+                System.Web.HttpUtility.UrlEncode("a b");
+                FieldInfo objField = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+                Type objType = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
+                if (objField != null && objType != null)
+                {
+                    objField.SetValue(null, Activator.CreateInstance(objType, true));
+                }
             }
         }
 

@@ -2925,7 +2925,7 @@ namespace KHelperFunctions
                         strBaseGwaUrl = strBaseGwaUrl + "/";
                     }
 
-                    strRecipients = strRecipients + strOwner;
+                    strRecipients = strRecipients.TrimEnd(';') + ";" + strOwner;
                     string strGrantWebAddr = strBaseGwaUrl + "?id=" +
                                         HttpUtility.UrlEncode(KZip.fnCreateGWAString(strRecipients, System.Text.Encoding.UTF8)) +
                                         "&gxkid=" + strGxkId;

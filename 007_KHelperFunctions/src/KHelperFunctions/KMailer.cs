@@ -5,7 +5,7 @@ using System.Net;
 using System.Linq;
 using System.IO;
 using ConfigReader;
-using KConfigManager;
+using PMManager;
 using System.Threading;
 using System.Collections.Concurrent;
 using AmazonMailer;
@@ -77,7 +77,7 @@ namespace KHelperFunctions
                 {
                     strApplianceFolder += "\\";
                 }
-                strFullFileName = strApplianceFolder = strApplianceFolder + "QuatefenConfig.xml";
+                strFullFileName = strApplianceFolder = Path.Combine(strApplianceFolder.TrimEnd('\\'), "QuatefenConfig.xml");
                 objConfig = new KConfigMgr(strFullFileName, true);
             }
             else
@@ -384,7 +384,7 @@ namespace KHelperFunctions
                 {
                     strApplianceFolder += "\\";
                 }
-                strFullFileName = strApplianceFolder = strApplianceFolder + "QuatefenConfig.xml";
+                strFullFileName = strApplianceFolder = Path.Combine(strApplianceFolder.TrimEnd('\\'), "QuatefenConfig.xml");
                 objConfig = new KConfigMgr(strFullFileName, true);
             }
             else
@@ -671,7 +671,7 @@ namespace KHelperFunctions
                 {
                     strApplianceFolder += "\\";
                 }
-                strFullFileName = strApplianceFolder = strApplianceFolder + "QuatefenConfig.xml";
+                strFullFileName = strApplianceFolder = Path.Combine(strApplianceFolder.TrimEnd('\\'), "QuatefenConfig.xml");
                 objConfig = new KConfigMgr(strFullFileName, true);
 
                 if (objConfig != null)
