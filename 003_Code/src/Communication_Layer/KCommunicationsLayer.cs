@@ -7,6 +7,7 @@ using CommunicationLayer_GWPAuth.GWPSecureService;
 using CommunicationLayer_GWPAuth.GWPService;
 using CommunicationLayer_GWPAuth.GMSService;
 using KSecure;
+using KHelperFunctions;
 using System.Net.Security;
 using System.Xml;
 using System.Security.Authentication;
@@ -23,6 +24,7 @@ namespace CommunicationLayer_GWPAuth
 		private string m_strGWPWebServiceURL = "https://gwp.service.example/GWPService.asmx";
 		private string m_strGMSWebServiceURL = "https://gms.service.example/GMService.asmx";
 		private string m_strServiceURL = "";
+		private bool m_bAsyncGWP = false;
 		private int m_nTimeOut = 30000;  //default value is 30 seconds        
 		private KCommEventArgs m_objEventArgs = new KCommEventArgs();
 		private EventHandler m_CallbackFunction;
@@ -250,7 +252,17 @@ namespace CommunicationLayer_GWPAuth
 				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
 				objService.Timeout = m_nTimeOut; //Timeout       
 
-				string strfnResult = objService.fnExecuteCommand(m_strObjectName, m_strCommand, m_strXMLParameters);
+				string strfnResult;
+				if (m_bAsyncGWP)
+				{
+					GWPService.GWPService objGWPService = new GWPService.GWPService();
+					objGWPService.Url = m_strServiceURL;
+					fnSetCredentialsAndProxyGWP(objGWPService);
+					objGWPService.Timeout = m_nTimeOut;
+					strfnResult = objGWPService.fnExecuteCommand(m_strObjectName, m_strCommand, m_strXMLParameters);
+				}
+				else
+					strfnResult = objService.fnExecuteCommand(m_strObjectName, m_strCommand, m_strXMLParameters);
 
 				m_objEventArgs.fnParseResult(strfnResult);
 			}
@@ -288,6 +300,7 @@ namespace CommunicationLayer_GWPAuth
 				m_strCommand = strCommand;
 				m_strXMLParameters = strXMLParameters;
 				m_strServiceURL = m_strSecureWebServiceURL;
+				m_bAsyncGWP = false;
 
 				m_objBackgroundWorker.RunWorkerAsync();
 			}
@@ -309,6 +322,7 @@ namespace CommunicationLayer_GWPAuth
 				m_strCommand = strCommand;
 				m_strXMLParameters = strXMLParameters;
 				m_strServiceURL = m_strGWPWebServiceURL;
+				m_bAsyncGWP = true;
 
 				m_objBackgroundWorker.RunWorkerAsync();
 			}
