@@ -21,7 +21,7 @@ namespace BackEnd.Tests
 
         private static MySqlConnection fnConnect()
         {
-            MySqlConnection connection = new MySqlConnection(ConfigurationManager.ConnectionStrings["quatefendb"].ConnectionString);
+            MySqlConnection connection = new MySqlConnection(ConfigReader.ConfigReader.fnReadConnectionString("quatefendb"));
             connection.Open();
             return connection;
         }

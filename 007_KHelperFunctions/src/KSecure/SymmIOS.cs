@@ -6,8 +6,9 @@ using System.Text;
 namespace KSecure
 {
     /// <summary>
-    /// The symmetric encryption of the IOS exchange: AES-256-CBC, the key is the SHA-256 of the key string,
-    /// a random IV is put before the cipher text, and the whole is given as base64 text.
+    /// The symmetric encryption of the IOS exchange: AES-256-CBC, the key is the SHA-256 of the key string, the IV
+    /// (the first 16 bytes of an HMAC of the text) is put before the cipher text, and the whole is given as base64 text.
+    /// The same text and key give the same output: clients rebuild keys by encrypting a known value.
     /// </summary>
     public static class SymmIOS
     {
@@ -16,13 +17,18 @@ namespace KSecure
             using (Aes objAes = Aes.Create())
             {
                 objAes.Key = fnGetKey(strKey);
-                objAes.GenerateIV();
+                byte[] bData = Encoding.UTF8.GetBytes(strData ?? "");
+                using (HMACSHA256 objHmac = new HMACSHA256(objAes.Key))
+                {
+                    byte[] bIV = new byte[objAes.BlockSize / 8];
+                    Array.Copy(objHmac.ComputeHash(bData), bIV, bIV.Length);
+                    objAes.IV = bIV;
+                }
                 using (MemoryStream objStream = new MemoryStream())
                 {
                     objStream.Write(objAes.IV, 0, objAes.IV.Length);
                     using (CryptoStream objCrypto = new CryptoStream(objStream, objAes.CreateEncryptor(), CryptoStreamMode.Write))
                     {
-                        byte[] bData = Encoding.UTF8.GetBytes(strData ?? "");
                         objCrypto.Write(bData, 0, bData.Length);
                     }
                     return Convert.ToBase64String(objStream.ToArray());
