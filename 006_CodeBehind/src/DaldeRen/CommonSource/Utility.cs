@@ -1,0 +1,35 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using KHelperFunctions;
+
+namespace DaldeRen
+{
+    /// <summary>
+    /// Small shared helpers of the DaldeRen code.
+    /// </summary>
+    public static class Utility
+    {
+        /// <summary>Creates the folder when it is absent; true when it exists afterwards.</summary>
+        public static bool fnCheckDirectory(string strPath)
+        {
+            try
+            {
+                if (!Directory.Exists(strPath))
+                    Directory.CreateDirectory(strPath);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                KHelper.fnCaptureExceptionToLogs("DaldeRen", "Application", MethodBase.GetCurrentMethod().ToString(), ex, "", "");
+                return false;
+            }
+        }
+
+        public static bool IsValidEmailAddress(string strEmail)
+        {
+            return !string.IsNullOrEmpty(strEmail) && Regex.IsMatch(strEmail.Trim(), @"^[^@\s]+@[^@\s]+\.[^@\s]+$");
+        }
+    }
+}
