@@ -21,9 +21,15 @@ namespace BackEnd.Tests
                 objConfig.AppSettings.Settings.Add(strKey, strValue);
                 objConfig.Save(ConfigurationSaveMode.Modified);
                 ConfigurationManager.RefreshSection("appSettings");
-                // Mono keeps the first configuration it read and ignores RefreshSection: drop it so the file is read again
-                object objSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
-                objSystem?.GetType().GetField("cfg", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(objSystem, null);
+                // Mono: RefreshSection keeps the configuration it loaded, and the first use of System.Web (HttpUtility) puts in
+                // its web configuration system, which has no appSettings outside a web site: put a fresh client one back
+                System.Web.HttpUtility.UrlEncode("a b");
+                FieldInfo objField = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+                Type objType = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
+                if (objField != null && objType != null)
+                {
+                    objField.SetValue(null, Activator.CreateInstance(objType, true));
+                }
             }
         }
 
