@@ -2352,9 +2352,9 @@ namespace KHelperFunctions
                 strConfigFilePath = ConfigReader.ConfigReader.fnReadWebConfigData("appliancefolder", "");
 
                 // Confirm whether path ends with \
-                if (!strConfigFilePath.EndsWith("\\"))
+                if (!strConfigFilePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    strConfigFilePath += @"\";
+                    strConfigFilePath += Path.DirectorySeparatorChar;
                 }
 
                 // complete path for QuatefenConfig.xml
@@ -2362,7 +2362,7 @@ namespace KHelperFunctions
 
                 if (File.Exists(strFilePath))
                 {
-                    DaldeRen.KConfigMgr xmlReader = new DaldeRen.KConfigMgr(strFilePath, true);
+                    PMManager.KConfigMgr xmlReader = new PMManager.KConfigMgr(strFilePath, true);
                     strGSSFolderPath = xmlReader.fnGetStringValue("gss", "gssfolderpath", "");
                     bGSSEnableAuthentication = xmlReader.fnGetBooleanValue("gss", "gssfolderauthentication", "");
                     if (bGSSEnableAuthentication)
