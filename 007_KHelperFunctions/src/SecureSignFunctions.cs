@@ -3446,7 +3446,7 @@ namespace KHelperFunctions
                     }
                     else
                     {
-                        flag = fnInsertSignatoryMetadata(xmlparameter, connection, command, signatory1, strReferenceNo, "Yes");
+                        flag = fnInsertSignatoryMetadata(xmlparameter, connection, command, signatory1, strReferenceNo, "No");
                         if (!flag)
                         {
                             strError = "Unable to add signatory for signing.";
@@ -4921,7 +4921,7 @@ namespace KHelperFunctions
             bool flag = false;
             try
             {
-                List<string> signatoriesl = signatories.Split(new char[] { ',' }).ToList();
+                List<string> signatoriesl = signatories.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
                 MySqlTransaction transaction = connection.BeginTransaction();
                 for (int i = 0; i < signatoriesl.Count; i++)
@@ -4929,6 +4929,7 @@ namespace KHelperFunctions
                     MySqlCommand command = new MySqlCommand("SELECT metadata FROM dds_documents WHERE Lower(email)=Lower(@email_id) && Lower(docrefid)=Lower(@docrefid)", connection);
                     command.Parameters.Add("@email_id", MySqlDbType.VarChar).Value = signatoriesl[i];
                     command.Parameters.Add("@docrefid", MySqlDbType.VarChar).Value = strReferanceNo;
+                    dr?.Close();
                     dr = command.ExecuteReader();
                     string strmetaDataContentDecrypted = string.Empty;
                     if (dr.Read())
@@ -5002,6 +5003,7 @@ namespace KHelperFunctions
                     }
 
                 }
+                dr?.Close();
                 if (flag)
                 {
                     transaction.Commit();

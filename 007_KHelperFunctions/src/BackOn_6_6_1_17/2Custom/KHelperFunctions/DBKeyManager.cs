@@ -28,6 +28,7 @@ namespace KHelperFunctions
             m_strError = "";
 
             m_strKeyBasePath = ConfigReader.ConfigReader.fnReadWebConfigData("keysbasefolder", "");
+            m_strConnectionString = ConfigReader.ConfigReader.fnReadConnectionString("quatefen_store");
             m_strKeyBasePath = m_strKeyBasePath.ToLower();
             if (!m_strKeyBasePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
