@@ -11,6 +11,8 @@ namespace BackEnd.Tests
     /// <summary>
     /// RMS (authorised data distribution) requests in .rms files and in MySQL, DRM classifications of a corporate, the key-file store.
     /// </summary>
+    // reads connection strings: kept apart from the classes that rewrite the tests' .config (fnSetSetting)
+    [Collection("ApplianceSettings")]
     public class RmsDrmTests
     {
         private readonly string m_strFolder = TestSupport.fnNewFolder("rms");
