@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Reflection;
 
 namespace BackEnd.Tests
 {
@@ -20,6 +21,9 @@ namespace BackEnd.Tests
                 objConfig.AppSettings.Settings.Add(strKey, strValue);
                 objConfig.Save(ConfigurationSaveMode.Modified);
                 ConfigurationManager.RefreshSection("appSettings");
+                // Mono keeps the first configuration it read and ignores RefreshSection: drop it so the file is read again
+                object objSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
+                objSystem?.GetType().GetField("cfg", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(objSystem, null);
             }
         }
 

@@ -1,5 +1,6 @@
 using KHelperFunctions;
 using KSecure;
+using PMManager;
 using Serilog;
 using Serilog.Sinks.Syslog;
 using System;
@@ -42,11 +43,8 @@ namespace AuditLibrary
                         strApplianceRootFolder += @"\";
                     strApplianceFolder = Path.Combine(strApplianceRootFolder, strSiteName, "appliance");
                 }
-                if (!strApplianceFolder.EndsWith(@"\"))
-                    strApplianceFolder += @"\";
-
                 string fileGssConfig;
-                fileGssConfig = strApplianceFolder = strApplianceFolder + "QuatefenConfig.xml";
+                fileGssConfig = strApplianceFolder = Path.Combine(strApplianceFolder, "QuatefenConfig.xml");
 
                 if (File.Exists(fileGssConfig))
                 {
@@ -208,11 +206,8 @@ namespace AuditLibrary
             {
                 string strSyslogTaskFolder = "";
                 string strApplianceFolder = ConfigReader.ConfigReader.fnReadWebConfigData("appliancefolder", "");
-                if (!strApplianceFolder.EndsWith(@"\"))
-                    strApplianceFolder += @"\";
-
                 string fileGssConfig;
-                fileGssConfig = strApplianceFolder = strApplianceFolder + "QuatefenConfig.xml";
+                fileGssConfig = strApplianceFolder = Path.Combine(strApplianceFolder, "QuatefenConfig.xml");
 
                 if (File.Exists(fileGssConfig))
                 {

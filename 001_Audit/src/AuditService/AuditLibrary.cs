@@ -1,4 +1,5 @@
 using System;
+using PMManager;
 
 /// <summary>
 /// This module contains functionality for maintaining audit logs.
@@ -281,9 +282,7 @@ namespace AuditLibrary
                 string strApplianceFolder = ConfigReader.ConfigReader.fnReadWebConfigData("appliancefolder",siteName);
                 if (!string.IsNullOrEmpty(strApplianceFolder))
                 {
-                    if (!strApplianceFolder.EndsWith("\\"))
-                        strApplianceFolder = strApplianceFolder + "\\";
-                    string filePath = strApplianceFolder = strApplianceFolder + "QuatefenConfig.xml";
+                    string filePath = strApplianceFolder = System.IO.Path.Combine(strApplianceFolder, "QuatefenConfig.xml");
                     if (System.IO.File.Exists(filePath))
                     {
                         KConfigMgr _cfg = new KConfigMgr(filePath, true);
@@ -319,9 +318,7 @@ namespace AuditLibrary
                 string strApplianceFolder = ConfigReader.ConfigReader.fnReadWebConfigData("appliancefolder", siteName);
                 if (!string.IsNullOrEmpty(strApplianceFolder))
                 {
-                    if (!strApplianceFolder.EndsWith("\\"))
-                        strApplianceFolder = strApplianceFolder + "\\";
-                    string filePath = strApplianceFolder = strApplianceFolder + "QuatefenConfig.xml";
+                    string filePath = strApplianceFolder = System.IO.Path.Combine(strApplianceFolder, "QuatefenConfig.xml");
                     if (System.IO.File.Exists(filePath))
                     {
                         KConfigMgr _cfg = new KConfigMgr(filePath, true);
@@ -345,9 +342,7 @@ namespace AuditLibrary
                 string strApplianceFolder = ConfigReader.ConfigReader.fnReadWebConfigData("appliancefolder",siteName);
                 if (!string.IsNullOrEmpty(strApplianceFolder))
                 {
-                    if (!strApplianceFolder.EndsWith("\\"))
-                        strApplianceFolder = strApplianceFolder + "\\";
-                    string filePath = strApplianceFolder = strApplianceFolder + "QuatefenConfig.xml";
+                    string filePath = strApplianceFolder = System.IO.Path.Combine(strApplianceFolder, "QuatefenConfig.xml");
                     if (System.IO.File.Exists(filePath))
                     {
                         KConfigMgr _cfg = new KConfigMgr(filePath, true);

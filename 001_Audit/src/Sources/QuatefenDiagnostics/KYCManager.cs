@@ -6,8 +6,6 @@ using System.IO;
 using ConfigReader;
 using KHelperFunctions;
 using System.Reflection;
-using QuatefenCore.Managers;
-using QuatefenCore.Exceptions;
 using Microsoft.Data.Sqlite;
 using System.Linq.Expressions;
 namespace AuditLibrary
@@ -22,7 +20,7 @@ namespace AuditLibrary
             int nReturn = 0;
             try
             {
-                long nCorporateId = 0;
+                long nCorporateId = fnGetCorporateId(kycRequest.requested_by);
                 using (SqliteConnection connection = (SqliteConnection)fnConnectToDatabase(strKYCFolder))
                 {
                     SqliteCommand sqlcmd = null;
