@@ -242,7 +242,7 @@ namespace BackEnd.Tests
             objXml.Load(fnConfigPath());
             Assert.Equal("", objXml.SelectSingleNode("/quatefen_config/okta/strOKTAJSONAPITOken").InnerText);
             // the syslog settings of the appliance are written beside it
-            Assert.Contains("<remotePort value=\"\" />", File.ReadAllText(Path.Combine(m_strAppliance, "Log4Net.config.xml")));
+            Assert.Contains("<remotePort value=\"514\" />", File.ReadAllText(Path.Combine(m_strAppliance, "Log4Net.config.xml")));
         }
 
         [Fact]
