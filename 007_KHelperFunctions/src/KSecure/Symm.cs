@@ -32,6 +32,14 @@ namespace KSecure
             }
         }
 
+        /// <summary>The plain text, "" when it can't be decrypted.</summary>
+        public static string Decrypt(string strCipherText, string strPassPhrase, string strSaltValue, string strHashAlgorithm, int nPasswordIterations, string strInitVector, int nKeySize)
+        {
+            string strPlainText = "";
+            Decrypt(strCipherText, strPassPhrase, strSaltValue, strHashAlgorithm, nPasswordIterations, strInitVector, nKeySize, ref strPlainText);
+            return strPlainText;
+        }
+
         public static bool Decrypt(string strCipherText, string strPassPhrase, string strSaltValue, string strHashAlgorithm, int nPasswordIterations, string strInitVector, int nKeySize, ref string strPlainText)
         {
             try

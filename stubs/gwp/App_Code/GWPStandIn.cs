@@ -174,6 +174,10 @@ public static class GWPStandIn
     {
         string strPassword = fnDecrypt(fnParam(objParams, "password"), Constants.IOSEXCHANGE);
         XmlElement objUser = fnCheckUser(objData, fnParam(objParams, "userid"), strPassword);
+        if (!bCloudSettings && objUser.GetAttribute("authenticate") == "true")
+        {
+            throw new Exception("This account must be authenticated.");
+        }
         StringBuilder sbReply = new StringBuilder("<login>" + fnXml("id", objUser.GetAttribute("id")) + "<emaillist>");
         foreach (XmlElement objEmail in objUser.SelectNodes("email"))
         {

@@ -1,9 +1,6 @@
-using QuatefenCore;
-using QuatefenCore.Utils;
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using KFile;
 using Newtonsoft.Json;
 
 

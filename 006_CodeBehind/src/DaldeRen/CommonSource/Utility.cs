@@ -27,6 +27,15 @@ namespace DaldeRen
             }
         }
 
+        /// <summary>
+        /// The add-in's own folder (key cache, contacts' keys): the setting appbasepath, else Quatefen in the user's application data.
+        /// </summary>
+        public static string fnGetAppBasePath()
+        {
+            string strPath = ConfigReader.ConfigReader.fnReadWebConfigData("appbasepath");
+            return string.IsNullOrEmpty(strPath) ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Quatefen") : strPath;
+        }
+
         public static bool IsValidEmailAddress(string strEmail)
         {
             return !string.IsNullOrEmpty(strEmail) && Regex.IsMatch(strEmail.Trim(), @"^[^@\s]+@[^@\s]+\.[^@\s]+$");

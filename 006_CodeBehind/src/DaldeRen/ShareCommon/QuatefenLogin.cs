@@ -1,5 +1,5 @@
 using CommunicationLayer_GWPAuth;
-using SelsaLin;
+using KHelperFunctions;
 using GXK;
 using KSecure;
 using System;
@@ -96,8 +96,8 @@ namespace DaldeRen
 					dictQuatefenIdentityContainers = new Dictionary<string, QuatefenIdentityContainer>();
                 }
 
-				strPath = Utility.fnGetAppBasePath() + @"\" + Constants.MY_KEYS_FOLDER;
-				strPath = strPath + @"\" + Constants.KEYS_FILE;
+				strPath = Path.Combine(Utility.fnGetAppBasePath(), Constants.MY_KEYS_FOLDER);
+				strPath = Path.Combine(strPath, Constants.KEYS_FILE);
 
 				CodeBehind.fnLogToFile("Loading identities from cache", KEventLogger.INFO);
 				if (File.Exists(strPath))
@@ -107,14 +107,14 @@ namespace DaldeRen
 						using (BinaryReader binaryReader = new BinaryReader(fileStream))
 						{
 							string strsig = binaryReader.ReadString();
-							bSuccess = KSecure.Symm.Decrypt(strsig, Constants.PASS, ref strsig);
+							bSuccess = KSecure.Symm.Decrypt(strsig, Constants.PASS, out strsig);
 							if (strsig.Equals(Constants.KEYS_FILE_SIGN))
 							{
 								int nKeys = binaryReader.ReadInt32();
 								for (int nIdx = 0; nIdx < nKeys; nIdx++)
 								{
 									string strData = binaryReader.ReadString();
-									bSuccess = KSecure.Symm.Decrypt(strData, Constants.PASS, ref strData);
+									bSuccess = KSecure.Symm.Decrypt(strData, Constants.PASS, out strData);
 
 									QuatefenSettings settings = new QuatefenSettings();
 									settings.fnSetData(strData);
@@ -170,10 +170,10 @@ namespace DaldeRen
 			string strPath = "";
 			try
 			{
-				strPath = Utility.fnGetAppBasePath() + @"\" + Constants.MY_KEYS_FOLDER;
+				strPath = Path.Combine(Utility.fnGetAppBasePath(), Constants.MY_KEYS_FOLDER);
 				Utility.fnCheckDirectory(strPath);
 
-				strPath = strPath + @"\" + Constants.KEYS_FILE;
+				strPath = Path.Combine(strPath, Constants.KEYS_FILE);
 				using (FileStream fileStream = new FileStream(strPath, FileMode.Create))
 				{
 					using (BinaryWriter binwrite = new BinaryWriter(fileStream))
@@ -1108,7 +1108,7 @@ namespace DaldeRen
 				for (int nIdx = 0; nIdx < lstSettings.Count; nIdx++)
 				{
 					awsSettings config = lstSettings[nIdx];
-					if (config.emailId.ToLower().Contains(email.ToLower()))
+					if ((";" + config.emailId.ToLower()).Contains(";" + email.ToLower() + ";"))
 					{
 						setting = config;
 						break;
@@ -1172,7 +1172,7 @@ namespace DaldeRen
 							if (cloudIDNode != null)
 							{
 								string cipher = "";
-								KSecure.SymmIOS.Decrypt(cloudIDNode.InnerText, KSecure.Constants.IOSEXCHANGE, ref cipher);
+								KSecure.SymmIOS.Decrypt(cloudIDNode.InnerText, KSecure.Constants.IOSEXCHANGE, out cipher);
 								sett.awslid = cipher;
 							}
 
@@ -1180,7 +1180,7 @@ namespace DaldeRen
 							if (awspNode != null)
 							{
 								string cipher = "";
-								KSecure.SymmIOS.Decrypt(awspNode.InnerText, KSecure.Constants.IOSEXCHANGE, ref cipher);
+								KSecure.SymmIOS.Decrypt(awspNode.InnerText, KSecure.Constants.IOSEXCHANGE, out cipher);
 								sett.awspassword = cipher;
 							}
 
@@ -1347,24 +1347,24 @@ namespace DaldeRen
 								string innerText = node.InnerText;
 								if (name.Equals("email", StringComparison.OrdinalIgnoreCase))
 								{
-									KSecure.SymmIOS.Decrypt(innerText, KSecure.Constants.IOSEXCHANGE, ref email);
+									KSecure.SymmIOS.Decrypt(innerText, KSecure.Constants.IOSEXCHANGE, out email);
 									strEmailId = email;
 									CodeBehind.fnLogToFile("Got email from Okta Auth : " + strEmailId, CodeBehind.INFO);
 								}
 								if (name.Equals("firstname", StringComparison.OrdinalIgnoreCase))
 								{
-									KSecure.SymmIOS.Decrypt(innerText, KSecure.Constants.IOSEXCHANGE, ref fName);
+									KSecure.SymmIOS.Decrypt(innerText, KSecure.Constants.IOSEXCHANGE, out fName);
 								}
 								if (name.Equals("lastname", StringComparison.OrdinalIgnoreCase))
 								{
-									KSecure.SymmIOS.Decrypt(innerText, KSecure.Constants.IOSEXCHANGE, ref lName);
+									KSecure.SymmIOS.Decrypt(innerText, KSecure.Constants.IOSEXCHANGE, out lName);
 								}
 								if (name.Equals("gp", StringComparison.OrdinalIgnoreCase))
 								{
 									string telg = SymmIOS.Encrypt(strEmailId, KSecure.Constants.IOSEXCHANGE);
 									string hbg = "";
 									hbg = SimpleHash.ComputeHash(telg, "SHA512");
-									KSecure.SymmIOS.Decrypt(innerText, telg + hbg, ref strUsername);
+									KSecure.SymmIOS.Decrypt(innerText, telg + hbg, out strUsername);
 									if(!string.IsNullOrEmpty(strUsername))
                                     {
 										this.strAuthUsername = strOktaLoginId;
@@ -1452,24 +1452,24 @@ namespace DaldeRen
 								string innerText = node.InnerText;
 								if (name.Equals("email", StringComparison.OrdinalIgnoreCase))
 								{
-									KSecure.SymmIOS.Decrypt(innerText, KSecure.Constants.IOSEXCHANGE, ref email);
+									KSecure.SymmIOS.Decrypt(innerText, KSecure.Constants.IOSEXCHANGE, out email);
 									strEmailId = email;
 									CodeBehind.fnLogToFile("Got email from AD Auth : " + strEmailId, CodeBehind.INFO);
 								}
 								if (name.Equals("firstname", StringComparison.OrdinalIgnoreCase))
 								{
-									KSecure.SymmIOS.Decrypt(innerText, KSecure.Constants.IOSEXCHANGE, ref fName);
+									KSecure.SymmIOS.Decrypt(innerText, KSecure.Constants.IOSEXCHANGE, out fName);
 								}
 								if (name.Equals("lastname", StringComparison.OrdinalIgnoreCase))
 								{
-									KSecure.SymmIOS.Decrypt(innerText, KSecure.Constants.IOSEXCHANGE, ref lName);
+									KSecure.SymmIOS.Decrypt(innerText, KSecure.Constants.IOSEXCHANGE, out lName);
 								}
 								if (name.Equals("gp", StringComparison.OrdinalIgnoreCase))
 								{
 									string telg = SymmIOS.Encrypt(strEmailId, KSecure.Constants.IOSEXCHANGE);
 									string hbg = "";
 									hbg = SimpleHash.ComputeHash(telg, "SHA512");
-									KSecure.SymmIOS.Decrypt(innerText, telg + hbg, ref strUsername);
+									KSecure.SymmIOS.Decrypt(innerText, telg + hbg, out strUsername);
 									if (!string.IsNullOrEmpty(strUsername))
 									{
 										strAuthUsername = strOktaLoginId;
@@ -1500,7 +1500,7 @@ namespace DaldeRen
 
 		public void fnUpdatePublicKeysFromThread()
         {
-			string strSourcePath = Utility.fnGetAppBasePath() + @"\" + Constants.CONTACTS;
+			string strSourcePath = Path.Combine(Utility.fnGetAppBasePath(), Constants.CONTACTS);
 			
 			if (Directory.Exists(strSourcePath))
 			{
@@ -1530,7 +1530,7 @@ namespace DaldeRen
 					{
 						int nIdx = i + (i1 * nBatch);
 
-						files[nIdx] = files[nIdx].Substring(files[nIdx].LastIndexOf('\\') + 1);
+						files[nIdx] = Path.GetFileName(files[nIdx]);
 						string emailId = files[nIdx].Substring(0, files[nIdx].Length - 4);
 						string strTimeStamp = "null";
 						bool bReg = false;

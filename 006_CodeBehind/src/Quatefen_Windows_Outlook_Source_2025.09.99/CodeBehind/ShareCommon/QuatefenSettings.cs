@@ -5,8 +5,8 @@ using System.Collections.Generic;
 using KSecure;
 using System.Globalization;
 using System.Net.NetworkInformation;
-using QuatefenCore;
-using QuatefenCore.Utils;
+using KHelperFunctions;
+using PMManager;
 
 namespace DaldeRen
 {
@@ -135,7 +135,7 @@ namespace DaldeRen
                 string strPassword = UserPass;
                 if (!String.IsNullOrEmpty(strPassword))
                 {
-                    bool bDecrypted = Symm.Decrypt(m_strPrivatePublicKey, strPassword, ref strPrivatePublicKeys);
+                    bool bDecrypted = Symm.Decrypt(m_strPrivatePublicKey, strPassword, out strPrivatePublicKeys);
                 }
                 return strPrivatePublicKeys;
             }
@@ -296,7 +296,7 @@ namespace DaldeRen
                 if(!String.IsNullOrEmpty(m_strRawPass))
                 {
                     string strKey = Symm.fnGetDynamicPassword();
-                    bool bDecrypted = Symm.Decrypt(m_strRawPass, strKey, ref strRawPass);
+                    bool bDecrypted = Symm.Decrypt(m_strRawPass, strKey, out strRawPass);
                 }
                 return strRawPass;
             }
@@ -337,7 +337,7 @@ namespace DaldeRen
                     strPlainPass = this.UserPass;
                     if (strPlainPass.Length > 0)
                     {
-                        bool bRes = Symm.Decrypt(strRes, strPlainPass, ref strPlainKey);
+                        bool bRes = Symm.Decrypt(strRes, strPlainPass, out strPlainKey);
                         strRes = strPlainKey;
                     }
                 }
