@@ -46,6 +46,7 @@ namespace PMManager
 
         public void fnReload()
         {
+            if (m_strPath.Length == 0) return; // an XML given as text has no file to reload from
             string strContent = "";
             if (File.Exists(m_strPath))
             {

@@ -55,7 +55,7 @@ namespace DaldeRen
             {
                 strXMLData = strXMLData + "<group><name>" + this.GroupName + "</name><foldername>" + this.strFolderName + "</foldername><members>";
 
-                for (int iCounter = 0; iCounter < this.lstGroupMembers.Count; iCounter++)
+                for (int iCounter = 0; this.lstGroupMembers != null && iCounter < this.lstGroupMembers.Count; iCounter++)
                 {
                     strXMLData = strXMLData + "<member><id>" + this.lstGroupMembers[iCounter] + "</id></member>";
                 }
