@@ -16,26 +16,6 @@ namespace BackEnd.Tests
         // the stored XML as one line
         private static string fnFlat(string strXml) => Regex.Replace(strXml, @">\s+<", "><");
 
-        private static MySqlConnection fnOpen()
-        {
-            MySqlConnection objConnection = new MySqlConnection(ConfigReader.ConfigReader.fnReadConnectionString("quatefendb"));
-            objConnection.Open();
-            return objConnection;
-        }
-
-        private static long fnInsert(string strSql, params object[] arrValues)
-        {
-            using (MySqlConnection objConnection = fnOpen())
-            using (MySqlCommand objCommand = new MySqlCommand(strSql + ";SELECT LAST_INSERT_ID();", objConnection))
-            {
-                for (int n = 0; n < arrValues.Length; n++)
-                {
-                    objCommand.Parameters.AddWithValue("@p" + n, arrValues[n]);
-                }
-                return Convert.ToInt64(objCommand.ExecuteScalar());
-            }
-        }
-
         [Fact]
         public void UsersAreAddedReadUpdatedAndDeleted()
         {
@@ -104,16 +84,16 @@ namespace BackEnd.Tests
         {
             string strEmail = "corp-" + m_strRun + "@gdpr.test", strError;
             Assert.False(GDPRFunctions.fnIsAnyCompanyPresentForGDPR(strEmail));
-            Assert.True(GDPRFunctions.SaveCompanyinfotoXml(strEmail, "Acme", "https://acme.test", "acme.png", out strError, fnOpen()));
-            Assert.True(GDPRFunctions.SaveCompanyinfotoXml(strEmail, "Beta", "https://beta.test", "beta.png", out strError, fnOpen()));
-            Assert.False(GDPRFunctions.SaveCompanyinfotoXml(strEmail, "ACME", "https://acme2.test", "", out strError, fnOpen()));
+            Assert.True(GDPRFunctions.SaveCompanyinfotoXml(strEmail, "Acme", "https://acme.test", "acme.png", out strError, TestSupport.fnOpenDb()));
+            Assert.True(GDPRFunctions.SaveCompanyinfotoXml(strEmail, "Beta", "https://beta.test", "beta.png", out strError, TestSupport.fnOpenDb()));
+            Assert.False(GDPRFunctions.SaveCompanyinfotoXml(strEmail, "ACME", "https://acme2.test", "", out strError, TestSupport.fnOpenDb()));
             Assert.Equal("company already exists", strError);
             Assert.True(GDPRFunctions.fnIsAnyCompanyPresentForGDPR(strEmail));
 
-            Assert.True(GDPRFunctions.DeleteUserFromCompanyXml(strEmail, "https://acme.test", out strError, fnOpen()));
+            Assert.True(GDPRFunctions.DeleteUserFromCompanyXml(strEmail, "https://acme.test", out strError, TestSupport.fnOpenDb()));
             Assert.Equal("<companylist><company><companyname>Beta</companyname><companyurl>https://beta.test</companyurl><companylogo>beta.png</companylogo></company></companylist>",
-                GDPRFunctions.GetGDPRCompanies(fnOpen(), strEmail, out strError));
-            Assert.Equal("", GDPRFunctions.GetGDPRCompanies(fnOpen(), "none-" + strEmail, out strError));
+                GDPRFunctions.GetGDPRCompanies(TestSupport.fnOpenDb(), strEmail, out strError));
+            Assert.Equal("", GDPRFunctions.GetGDPRCompanies(TestSupport.fnOpenDb(), "none-" + strEmail, out strError));
             Assert.Contains("does not exists", strError);
         }
 
@@ -121,21 +101,21 @@ namespace BackEnd.Tests
         public void GroupsAndTheirMembersAreListed()
         {
             string strCorporate = "admin-" + m_strRun + "@gdpr.test", strError, strResult;
-            long lCorporateId = fnInsert("INSERT INTO user_master (loginid, name) VALUES (@p0, 'Admin')", strCorporate);
-            long lGroup1 = fnInsert("INSERT INTO gdpr_groups (gdpr_group_name, gdpr_group_email_id, gdpr_corporate_user_id) VALUES (@p0, @p1, @p2)", "hr" + m_strRun, strCorporate, lCorporateId);
-            long lGroup2 = fnInsert("INSERT INTO gdpr_groups (gdpr_group_name, gdpr_group_email_id, gdpr_corporate_user_id) VALUES (@p0, @p1, @p2)", "it" + m_strRun, strCorporate, lCorporateId);
+            long lCorporateId = TestSupport.fnInsert("INSERT INTO user_master (loginid, name) VALUES (@p0, 'Admin')", strCorporate);
+            long lGroup1 = TestSupport.fnInsert("INSERT INTO gdpr_groups (gdpr_group_name, gdpr_group_email_id, gdpr_corporate_user_id) VALUES (@p0, @p1, @p2)", "hr" + m_strRun, strCorporate, lCorporateId);
+            long lGroup2 = TestSupport.fnInsert("INSERT INTO gdpr_groups (gdpr_group_name, gdpr_group_email_id, gdpr_corporate_user_id) VALUES (@p0, @p1, @p2)", "it" + m_strRun, strCorporate, lCorporateId);
             string strMember = "m-" + m_strRun + "@gdpr.test";
-            fnInsert("INSERT INTO gdpr_group_user (gdpr_group_id, gdpr_user_email) VALUES (@p0, @p1), (@p2, @p1), (@p2, 'x-" + m_strRun + "@gdpr.test')", lGroup1, strMember, lGroup2);
+            TestSupport.fnInsert("INSERT INTO gdpr_group_user (gdpr_group_id, gdpr_user_email) VALUES (@p0, @p1), (@p2, @p1), (@p2, 'x-" + m_strRun + "@gdpr.test')", lGroup1, strMember, lGroup2);
 
-            Assert.True(GDPRFunctions.GetAllGdprGroups(strCorporate, fnOpen(), out strError, out strResult));
+            Assert.True(GDPRFunctions.GetAllGdprGroups(strCorporate, TestSupport.fnOpenDb(), out strError, out strResult));
             Assert.Equal("<grouplist><groupinfo><name>hr" + m_strRun + "</name><corporateadminemail>" + strCorporate + "</corporateadminemail><members><member>" + strMember + "</member></members></groupinfo>"
                 + "<groupinfo><name>it" + m_strRun + "</name><corporateadminemail>" + strCorporate + "</corporateadminemail><members><member>" + strMember + "</member><member>x-" + m_strRun + "@gdpr.test</member></members></groupinfo></grouplist>", strResult);
 
-            Assert.True(GDPRFunctions.GetAllGdprGroupMembers("HR" + m_strRun, fnOpen(), out strError, out strResult));
+            Assert.True(GDPRFunctions.GetAllGdprGroupMembers("HR" + m_strRun, TestSupport.fnOpenDb(), out strError, out strResult));
             Assert.Equal("<members><member>" + strMember + "</member></members>", strResult);
-            Assert.True(GDPRFunctions.GetGDPRGroupsForMember(strMember, fnOpen(), out strError, out strResult));
+            Assert.True(GDPRFunctions.GetGDPRGroupsForMember(strMember, TestSupport.fnOpenDb(), out strError, out strResult));
             Assert.Equal("<grouplist><name>hr" + m_strRun + "</name><name>it" + m_strRun + "</name></grouplist>", strResult);
-            Assert.False(GDPRFunctions.GetAllGdprGroupMembers("none" + m_strRun, fnOpen(), out strError, out strResult));
+            Assert.False(GDPRFunctions.GetAllGdprGroupMembers("none" + m_strRun, TestSupport.fnOpenDb(), out strError, out strResult));
         }
     }
 }

@@ -19,13 +19,6 @@ namespace BackEnd.Tests
     {
         private static readonly string m_strRun = Guid.NewGuid().ToString("N").Substring(0, 10);
 
-        private static MySqlConnection fnConnect()
-        {
-            MySqlConnection connection = new MySqlConnection(ConfigReader.ConfigReader.fnReadConnectionString("quatefendb"));
-            connection.Open();
-            return connection;
-        }
-
         private static object fnScalar(MySqlConnection connection, string strSQL, params object[] arrValues)
         {
             using (MySqlCommand command = new MySqlCommand(strSQL, connection))
@@ -46,7 +39,7 @@ namespace BackEnd.Tests
         [Fact]
         public void DeviceTokensAreRegisteredUpdatedAndRemoved()
         {
-            using (MySqlConnection connection = fnConnect())
+            using (MySqlConnection connection = TestSupport.fnOpenDb())
             {
                 string strKey = fnId("devkey"), strA = fnId("a") + "@lc.test", strB = fnId("b") + "@lc.test";
                 Assert.True(LockChatFunctions.fnRegisterDeviceKeyForNotification(strKey, new List<string> { strA, strB }, LockChatDevice.IOS, connection));
@@ -64,7 +57,7 @@ namespace BackEnd.Tests
         [Fact]
         public void LoginLockoutIsRecordedCheckedAndCleared()
         {
-            using (MySqlConnection connection = fnConnect())
+            using (MySqlConnection connection = TestSupport.fnOpenDb())
             {
                 string strLogin = fnId("login") + "@lc.test";
                 Assert.True(LockChatFunctions.fnCanAuthenticate(strLogin, connection).CanAuthenticate(3));
@@ -87,7 +80,7 @@ namespace BackEnd.Tests
         [Fact]
         public void AbuseReportIsStored()
         {
-            using (MySqlConnection connection = fnConnect())
+            using (MySqlConnection connection = TestSupport.fnOpenDb())
             {
                 string strBy = fnId("reporter");
                 Assert.True(LockChatFunctions.fnAddReport(strBy, new DateTime(2026, 1, 2, 3, 4, 5), "group@conf.lc.test", "bad@lc.test", "127.0.0.1", "phone", "bWVzc2FnZXM=", connection));
@@ -102,7 +95,7 @@ namespace BackEnd.Tests
             LockChatPacket packet = LockChatObjectBuilder.LockChatPacketFromStanza($"<message id=\"{strId}\" from=\"alice@chat.lc.test/phone\" to=\"bob@chat.lc.test\"><body>hi</body></message>");
             Assert.Equal("bob", packet.JidTo);
             Assert.False(LockChatFunctions.fnMessageExistsInOffline(strId));
-            using (MySqlConnection connection = fnConnect())
+            using (MySqlConnection connection = TestSupport.fnOpenDb())
             {
                 Assert.True(LockChatFunctions.fnInsertIntoOfflineLC(packet, connection, ""));
                 Assert.True(LockChatFunctions.fnInsertIntoOfflineLC(packet, connection, ""));  // a duplicate counts as done
@@ -143,7 +136,7 @@ namespace BackEnd.Tests
             DateTime dtDay = new DateTime(2026, 3, 4, 10, 0, 0);
             LockChatPlaybackReviewRequestBackend request;
             using (RSACryptoServiceProvider objRSA = new RSACryptoServiceProvider(1024))
-            using (MySqlConnection connection = fnConnect())
+            using (MySqlConnection connection = TestSupport.fnOpenDb())
             {
                 string strPublic = objRSA.ToXmlString(false);
                 long nFirst = fnRecord(connection, strAlice, strBob, false, "hello bob", strPublic, dtDay);
@@ -224,7 +217,7 @@ namespace BackEnd.Tests
         public void PreviousTaskIsTheLatestEarlierTaskOfTheSameGroup()
         {
             string strGroup = fnId("taskgroup");
-            using (MySqlConnection connection = fnConnect())
+            using (MySqlConnection connection = TestSupport.fnOpenDb())
             {
                 long[] arrIds = new long[3];
                 for (int i = 0; i < 3; i++)
@@ -273,7 +266,7 @@ namespace BackEnd.Tests
         public void CorporateSettingsAreInsertedThenUpdated()
         {
             string strCorp = (900000000 + new Random().Next(99999999)).ToString();
-            using (MySqlConnection connection = fnConnect())
+            using (MySqlConnection connection = TestSupport.fnOpenDb())
             {
                 Assert.Contains("true", LockChatCorporateHandler.fnSaveLockchatCorporateSettings(connection, strCorp, "lc_settings", "v1"));
                 Assert.Contains("true", LockChatCorporateHandler.fnSaveLockchatCorporateSettings(connection, strCorp, "lc_settings", "v2"));

@@ -21,8 +21,6 @@ namespace BackEnd.Tests
     [Collection("ApplianceSettings")]
     public class MailTests
     {
-        private static readonly string m_strMailDir = Path.Combine(Environment.GetEnvironmentVariable("BACKEND_RUN")
-            ?? Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".run")), "mail", "new");
         private static readonly Lazy<string> m_strAppliance = new Lazy<string>(() => fnNewAppliance(1, 12525, true));
 
         public MailTests()
@@ -70,16 +68,9 @@ namespace BackEnd.Tests
             }
         }
 
-        private static MySqlConnection fnOpen()
-        {
-            MySqlConnection objConn = new MySqlConnection(ConfigReader.ConfigReader.fnReadConnectionString("quatefendb"));
-            objConn.Open();
-            return objConn;
-        }
-
         private static void fnSetTemplateRow(int nID, long nCorporateID, string strSubject, string strTemplate)
         {
-            using (MySqlConnection objConn = fnOpen())
+            using (MySqlConnection objConn = TestSupport.fnOpenDb())
             using (MySqlCommand objCmd = new MySqlCommand("REPLACE INTO mail_templates (template_id, user_master_id, subject, template) VALUES (@id, @corp, @subject, @template)", objConn))
             {
                 objCmd.Parameters.AddWithValue("@id", nID);
@@ -114,11 +105,11 @@ namespace BackEnd.Tests
         /// </summary>
         private static List<string> fnMails(string strAddress)
         {
-            if (!Directory.Exists(m_strMailDir))
+            if (!Directory.Exists(TestSupport.MailDir))
             {
                 return new List<string>();
             }
-            return Directory.GetFiles(m_strMailDir).Select(File.ReadAllText).Where(s => (fnHeader(s, "X-RcptTo") ?? "").Contains(strAddress)).ToList();
+            return Directory.GetFiles(TestSupport.MailDir).Select(File.ReadAllText).Where(s => (fnHeader(s, "X-RcptTo") ?? "").Contains(strAddress)).ToList();
         }
 
         private static string fnHeader(string strMail, string strName)
@@ -231,7 +222,7 @@ namespace BackEnd.Tests
 
             Assert.True(KMailManager.sendMail_NewQuatefenAccountCreation("Ann", "admin@example.test", "Admin", strA + ";" + strB, "ann.login", "", "http://127.0.0.1:18080/mgr"));
             Assert.True(KMailManager.sendMail_RetailAccountCreation("Bob", nCorporate + "_admin_no_email@quatefen.com", "Corp Admin", strA + "," + strB, "bob.login", "http://127.0.0.1:18080/corp"));
-            using (MySqlConnection objConn = fnOpen())
+            using (MySqlConnection objConn = TestSupport.fnOpenDb())
             {
                 Assert.True(KMailManager.sendMail_CorporateAdminAccountCreated(strA, "Acme", "acme.admin", "Temp-123", "ENC", "", "", objConn));
             }
@@ -367,7 +358,7 @@ namespace BackEnd.Tests
             Assert.True(KMailManager.fnSendGenericEmailUsingTemplate(nTemplate, new JObject { { "subject", "Shipped" }, { "recipient", strA + ";" + strB },
                 { "$NAME$", "Ann" }, { "$ORDER$", "O-7" } }.ToString()));
             Assert.True(KMailManager.fnSendGenericEmailForHybrid("from the appliance", strC, "Hybrid notice", ""));
-            using (MySqlConnection objConn = fnOpen())
+            using (MySqlConnection objConn = TestSupport.fnOpenDb())
             {
                 KMailManager.fnSendGenericEmail("from the cloud", strC, "Cloud notice", objConn);
             }

@@ -18,24 +18,6 @@ namespace BackEnd.Tests
         private readonly string m_strFolder = TestSupport.fnNewFolder("rms");
         private readonly string m_strRun = Guid.NewGuid().ToString("N").Substring(0, 10);
 
-        private static MySqlConnection fnOpen()
-        {
-            MySqlConnection objConnection = new MySqlConnection(ConfigReader.ConfigReader.fnReadConnectionString("quatefendb"));
-            objConnection.Open();
-            return objConnection;
-        }
-
-        private static long fnInsert(string strSql, params object[] arrValues)
-        {
-            using (MySqlConnection objConnection = fnOpen())
-            using (MySqlCommand objCommand = new MySqlCommand(strSql + ";SELECT LAST_INSERT_ID();", objConnection))
-            {
-                for (int n = 0; n < arrValues.Length; n++)
-                    objCommand.Parameters.AddWithValue("@p" + n, arrValues[n]);
-                return Convert.ToInt64(objCommand.ExecuteScalar());
-            }
-        }
-
         private static string fnBase64(string strText) => Convert.ToBase64String(Encoding.UTF8.GetBytes(strText));
 
         [Fact]
@@ -70,19 +52,19 @@ namespace BackEnd.Tests
         public void CloudRequestIsAddedCheckedAndGranted()
         {
             string strGxk = "GXK-" + m_strRun, strSender = "owner." + m_strRun + "@rms.test", strId, strId2, strError, strXml;
-            Assert.True(RMSFunctions.fnAddRMSRequest_Cloud(fnOpen(), strSender, "req@rms.test", strGxk, "audit", "x@rms.test", out strId, "Budget", "", out strError));
-            Assert.True(RMSFunctions.fnAddRMSRequest_Cloud(fnOpen(), strSender, "req@rms.test", strGxk, "audit 2", "x@rms.test", out strId2, "Budget", "", out strError));
+            Assert.True(RMSFunctions.fnAddRMSRequest_Cloud(TestSupport.fnOpenDb(), strSender, "req@rms.test", strGxk, "audit", "x@rms.test", out strId, "Budget", "", out strError));
+            Assert.True(RMSFunctions.fnAddRMSRequest_Cloud(TestSupport.fnOpenDb(), strSender, "req@rms.test", strGxk, "audit 2", "x@rms.test", out strId2, "Budget", "", out strError));
             Assert.Equal(strId, strId2);
 
-            Assert.True(RMSFunctions.fnChangeRMSStatus_cloud(fnOpen(), strGxk, "Granted", strId, "", out strError));
-            Assert.True(RMSFunctions.fnCheckRMSStatus_Cloud(fnOpen(), strGxk, strId, "", out strError, out strXml));
+            Assert.True(RMSFunctions.fnChangeRMSStatus_cloud(TestSupport.fnOpenDb(), strGxk, "Granted", strId, "", out strError));
+            Assert.True(RMSFunctions.fnCheckRMSStatus_Cloud(TestSupport.fnOpenDb(), strGxk, strId, "", out strError, out strXml));
             Assert.Contains("<status>Granted</status>", strXml);
-            Assert.True(RMSFunctions.fnCheckRMSStatus_Cloud(fnOpen(), strGxk, "", "req@rms.test", out strError, out strXml));
+            Assert.True(RMSFunctions.fnCheckRMSStatus_Cloud(TestSupport.fnOpenDb(), strGxk, "", "req@rms.test", out strError, out strXml));
             Assert.Contains("<requestid>" + strId + "</requestid>", strXml);
-            Assert.True(RMSFunctions.fnAllRequestforSender_Cloud(fnOpen(), strSender, out strError, out strXml));
+            Assert.True(RMSFunctions.fnAllRequestforSender_Cloud(TestSupport.fnOpenDb(), strSender, out strError, out strXml));
             Assert.Single(strXml.Split(new[] { "<request>" }, StringSplitOptions.RemoveEmptyEntries));
 
-            Assert.False(RMSFunctions.fnCheckRMSStatus_Cloud(fnOpen(), strGxk, "no-such-id", "", out strError, out strXml));
+            Assert.False(RMSFunctions.fnCheckRMSStatus_Cloud(TestSupport.fnOpenDb(), strGxk, "no-such-id", "", out strError, out strXml));
             Assert.Contains("no-such-id", strError);
             Assert.Equal("", strXml);
         }
@@ -92,10 +74,10 @@ namespace BackEnd.Tests
         {
             string strItems = "[{\"index\":1,\"id\":7,\"name\":\"Secret\",\"description\":\"top\",\"isDefault\":true,\"internal\":1,\"fe\":1,\"allow_down\":0,"
                 + "\"a_p\":1,\"Revocable\":1,\"countries\":[\"GB\",\"FR\"],\"Iprange\":\"10.0.0.0/8\"},{\"index\":2,\"id\":8,\"name\":\"Public\"}]";
-            long nCorporate = fnInsert("INSERT INTO user_master (loginid) VALUES (@p0)", "corp-" + m_strRun);
-            fnInsert("INSERT INTO keysdata (email, corporate_id) VALUES (@p0, @p1)", "user." + m_strRun + "@drm.test", nCorporate);
+            long nCorporate = TestSupport.fnInsert("INSERT INTO user_master (loginid) VALUES (@p0)", "corp-" + m_strRun);
+            TestSupport.fnInsert("INSERT INTO keysdata (email, corporate_id) VALUES (@p0, @p1)", "user." + m_strRun + "@drm.test", nCorporate);
             string strClassification = fnBase64("{\"L8\":{\"L8F5\":\"" + fnBase64(strItems) + "\"}}");
-            fnInsert("INSERT INTO corporate_configurations (user_master_id, classification) VALUES (@p0, @p1)", nCorporate, strClassification);
+            TestSupport.fnInsert("INSERT INTO corporate_configurations (user_master_id, classification) VALUES (@p0, @p1)", nCorporate, strClassification);
 
             string strWatermark;
             var lstData = DRMHandler.GetClassificationDataForIdentity("user." + m_strRun + "@drm.test", out strWatermark);
@@ -135,9 +117,9 @@ namespace BackEnd.Tests
             Assert.NotEqual("", objKeys.m_strError);
 
             string strEmail = "keys." + m_strRun + "@keys.test";
-            fnInsert("INSERT INTO keyfiles (email) VALUES (@p0)", strEmail);
+            TestSupport.fnInsert("INSERT INTO keyfiles (email) VALUES (@p0)", strEmail);
             Assert.True(objKeys.DeleteEmail(strEmail));
-            using (MySqlConnection objConnection = fnOpen())
+            using (MySqlConnection objConnection = TestSupport.fnOpenDb())
             using (MySqlCommand objCommand = new MySqlCommand("SELECT COUNT(*) FROM keyfiles WHERE email=@e", objConnection))
             {
                 objCommand.Parameters.AddWithValue("@e", strEmail);

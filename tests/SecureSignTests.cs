@@ -17,8 +17,6 @@ namespace BackEnd.Tests
     [Collection("ApplianceSettings")]
     public class SecureSignTests
     {
-        private static readonly string m_strMailDir = Path.Combine(Environment.GetEnvironmentVariable("BACKEND_RUN")
-            ?? Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".run")), "mail", "new");
         private static readonly Lazy<string> m_strAppliance = new Lazy<string>(fnNewAppliance);
         private readonly string m_strInd = TestSupport.fnNewFolder("securesign-ind");
         private readonly string m_strRun = Guid.NewGuid().ToString("N").Substring(0, 10);
@@ -59,13 +57,6 @@ namespace BackEnd.Tests
             return strFolder;
         }
 
-        private static MySqlConnection fnOpen()
-        {
-            MySqlConnection objConnection = new MySqlConnection(ConfigReader.ConfigReader.fnReadConnectionString("quatefendds"));
-            objConnection.Open();
-            return objConnection;
-        }
-
         private static string fnSignatory(string strEmail, int nOrder) =>
             "<signatoryinfo><signatoryname>" + strEmail + "</signatoryname><signatorydisplayname>S" + nOrder + "</signatorydisplayname><hassigned>No</hassigned>"
             + "<hasdeclined>False</hasdeclined><declinedreason></declinedreason><signdatetime></signdatetime><notificationremindercount>0</notificationremindercount>"
@@ -84,13 +75,13 @@ namespace BackEnd.Tests
             string strError, strXml = fnMeta(strSignType, bContinueOnReject);
             List<string> lstSignatories = strSignType == "Parallel" ? new List<string> { m_strA, m_strB } : new List<string> { m_strA };
             Assert.True(SecureSignFunctions.fnSaveDocumentMetaData(m_strInd, m_strOwner, strXml, m_strRef, lstSignatories, out strError));
-            Assert.True(SecureSignFunctions.fnSaveSignatoriesMetaData(m_strOwner, strXml, m_strRef, lstSignatories, out strError, fnOpen(), "DOCUMENT_CREATED", "127.0.0.1", "host-" + m_strRun));
+            Assert.True(SecureSignFunctions.fnSaveSignatoriesMetaData(m_strOwner, strXml, m_strRef, lstSignatories, out strError, TestSupport.fnOpenDb("quatefendds"), "DOCUMENT_CREATED", "127.0.0.1", "host-" + m_strRun));
         }
 
         private bool fnSign(string strSigner, string strDeclined = "False", string strReason = "")
         {
             string strOwner;
-            using (MySqlConnection objConnection = fnOpen())
+            using (MySqlConnection objConnection = TestSupport.fnOpenDb("quatefendds"))
                 return SecureSignFunctions.fnUpdateSignatoriesandNextSignatoryFromOwnerService(objConnection, m_strRef, strSigner, strDeclined, strReason, out strOwner, "", "sign-1", "stamp-1", "host-" + m_strRun, "127.0.0.1");
         }
 
@@ -98,15 +89,15 @@ namespace BackEnd.Tests
         private SecureSignDocument fnCopyOf(string strSignatory, string strHasSigned = "")
         {
             string strError;
-            string strXml = SecureSignFunctions.fnListAllDocumentsNeedToSign(strSignatory, m_strRef, out strError, fnOpen(), strHasSigned);
+            string strXml = SecureSignFunctions.fnListAllDocumentsNeedToSign(strSignatory, m_strRef, out strError, TestSupport.fnOpenDb("quatefendds"), strHasSigned);
             return SecureSignFunctions.fnGetListofSecureDocumentsfromXML(strXml, strSignatory, m_strRef, strHasSigned == "yes" ? 3 : 2).SingleOrDefault();
         }
 
-        private string fnForSigning(string strSignatory, out string strError) => SecureSignFunctions.fnValidateAndGetDocumentForSigning(strSignatory, m_strRef, out strError, fnOpen());
+        private string fnForSigning(string strSignatory, out string strError) => SecureSignFunctions.fnValidateAndGetDocumentForSigning(strSignatory, m_strRef, out strError, TestSupport.fnOpenDb("quatefendds"));
 
         private static long fnCount(string strSql, string strValue)
         {
-            using (MySqlConnection objConnection = fnOpen())
+            using (MySqlConnection objConnection = TestSupport.fnOpenDb("quatefendds"))
             using (MySqlCommand objCommand = new MySqlCommand(strSql, objConnection))
             {
                 objCommand.Parameters.AddWithValue("@v", strValue);
@@ -192,7 +183,7 @@ namespace BackEnd.Tests
             Assert.Equal("Recalled", SecureSignFunctions.fnGetListofSecureDocumentsfromXML(
                 SecureSignFunctions.fnListAllDocumentsCreated(m_strInd, m_strOwner, out strError), m_strOwner, m_strRef, 1).Single().document_status);
 
-            Assert.True(SecureSignFunctions.fnRecallSignatoryDocumnetMetadata(m_strRef, out strError, fnOpen(), m_strA + "," + m_strB + ","));
+            Assert.True(SecureSignFunctions.fnRecallSignatoryDocumnetMetadata(m_strRef, out strError, TestSupport.fnOpenDb("quatefendds"), m_strA + "," + m_strB + ","));
             Assert.Equal("", fnForSigning(m_strA, out strError));
             Assert.Contains("Recalled", strError);
             Assert.Null(fnCopyOf(m_strB));
@@ -204,12 +195,12 @@ namespace BackEnd.Tests
             string strError;
             fnCreate("Parallel");
             Assert.True(fnSign(m_strA));
-            Assert.True(SecureSignFunctions.fnPauseSignatoryDocumnetMetadata(m_strRef, out strError, fnOpen(), m_strA + "," + m_strB));
+            Assert.True(SecureSignFunctions.fnPauseSignatoryDocumnetMetadata(m_strRef, out strError, TestSupport.fnOpenDb("quatefendds"), m_strA + "," + m_strB));
             Assert.Null(fnCopyOf(m_strB, "no"));
             Assert.Equal("Paused", fnCopyOf(m_strA, "yes").document_status);
             Assert.Equal("", fnForSigning(m_strB, out strError));
 
-            Assert.True(SecureSignFunctions.fnTerminateSignatoryDocumnetMetadata(m_strRef, out strError, fnOpen(), m_strB));
+            Assert.True(SecureSignFunctions.fnTerminateSignatoryDocumnetMetadata(m_strRef, out strError, TestSupport.fnOpenDb("quatefendds"), m_strB));
             Assert.Null(fnCopyOf(m_strB, "no"));
             Assert.Equal("Terminated", fnCopyOf(m_strB).document_status);
         }
@@ -219,7 +210,7 @@ namespace BackEnd.Tests
         {
             string strError;
             fnCreate("Parallel");
-            Assert.True(SecureSignFunctions.fnDeleteSignatoryDocumnetMetadata(m_strRef, out strError, fnOpen(), m_strA + "," + m_strB));
+            Assert.True(SecureSignFunctions.fnDeleteSignatoryDocumnetMetadata(m_strRef, out strError, TestSupport.fnOpenDb("quatefendds"), m_strA + "," + m_strB));
             Assert.Equal("", fnForSigning(m_strA, out strError));
             Assert.True(SecureSignFunctions.fnDeleteDocumentMetaData(m_strInd, m_strOwner, m_strRef, out strError));
             Assert.Empty(SecureSignFunctions.fnGetListofSecureDocumentsfromXML(
@@ -234,7 +225,7 @@ namespace BackEnd.Tests
             Assert.True(SecureSignFunctions.fnUpdateDocumentOwnerMetaDataExpiryDate(m_strInd, m_strOwner, "2020-02-01 00:00:00", m_strRef, out strSignatories, out strError));
             Assert.Equal(m_strA + "," + m_strB + ",", strSignatories);
             // the second signatory has no row yet (sequential): the first one's copy is still updated
-            using (MySqlConnection objConnection = fnOpen())
+            using (MySqlConnection objConnection = TestSupport.fnOpenDb("quatefendds"))
                 Assert.True(SecureSignFunctions.fnUpdateSignatoryDocMetaDataExpiryDate(objConnection, m_strRef, m_strOwner, "2020-02-01 00:00:00", strSignatories));
             Assert.Equal(new DateTime(2020, 2, 1), fnCopyOf(m_strA).expiry_date);
             Assert.True(fnCopyOf(m_strA).expiry_date < DateTime.UtcNow);
@@ -253,7 +244,7 @@ namespace BackEnd.Tests
             Assert.Equal("Deal v2", SecureSignFunctions.fnGetListofSecureDocumentsfromXML(
                 SecureSignFunctions.fnListAllDocumentsCreated(m_strInd, m_strOwner, out strError), m_strOwner, m_strRef, 1).Single().document_subject);
 
-            Assert.True(SecureSignFunctions.fnEditSignatoriesMetaData(m_strOwner, strEdited, m_strRef, new List<string> { m_strA, strC }, out strError, fnOpen()));
+            Assert.True(SecureSignFunctions.fnEditSignatoriesMetaData(m_strOwner, strEdited, m_strRef, new List<string> { m_strA, strC }, out strError, TestSupport.fnOpenDb("quatefendds")));
             Assert.Equal("Deal v2", fnCopyOf(m_strA).document_subject);
             // a signatory added by the edit has not signed yet
             Assert.Contains("Deal v2", fnForSigning(strC, out strError));
@@ -307,11 +298,11 @@ namespace BackEnd.Tests
         public void DeviceIdsFollowTheirLatestUser()
         {
             string strDevice = "eph-" + m_strRun;
-            Assert.Equal(1, SecureSignFunctions.update_device_id_for_pushnotification("", m_strA, strDevice, fnOpen()));
-            Assert.Equal("<ephemeral_id>" + strDevice + "</ephemeral_id>", SecureSignFunctions.get_device_id_for_pushnotification(m_strA.ToUpper(), fnOpen()));
-            Assert.Equal(1, SecureSignFunctions.update_device_id_for_pushnotification("", m_strB, strDevice, fnOpen()));
-            Assert.Equal("", SecureSignFunctions.get_device_id_for_pushnotification(m_strA, fnOpen()));
-            Assert.Contains(strDevice, SecureSignFunctions.get_device_id_for_pushnotification(m_strB, fnOpen()));
+            Assert.Equal(1, SecureSignFunctions.update_device_id_for_pushnotification("", m_strA, strDevice, TestSupport.fnOpenDb("quatefendds")));
+            Assert.Equal("<ephemeral_id>" + strDevice + "</ephemeral_id>", SecureSignFunctions.get_device_id_for_pushnotification(m_strA.ToUpper(), TestSupport.fnOpenDb("quatefendds")));
+            Assert.Equal(1, SecureSignFunctions.update_device_id_for_pushnotification("", m_strB, strDevice, TestSupport.fnOpenDb("quatefendds")));
+            Assert.Equal("", SecureSignFunctions.get_device_id_for_pushnotification(m_strA, TestSupport.fnOpenDb("quatefendds")));
+            Assert.Contains(strDevice, SecureSignFunctions.get_device_id_for_pushnotification(m_strB, TestSupport.fnOpenDb("quatefendds")));
         }
 
         [Fact]
@@ -324,7 +315,7 @@ namespace BackEnd.Tests
             Assert.True(SecureSignFunctions.fnNotifySignatories(objDocument, lstSignatories, new List<string> { "http://127.0.0.1:9" }));
             string strMail = null;
             for (int n = 0; n < 40 && strMail == null; n++, System.Threading.Thread.Sleep(n == 1 ? 0 : 250))
-                strMail = Directory.Exists(m_strMailDir) ? Directory.GetFiles(m_strMailDir).Select(File.ReadAllText).FirstOrDefault(s => s.Contains(m_strA)) : null;
+                strMail = Directory.Exists(TestSupport.MailDir) ? Directory.GetFiles(TestSupport.MailDir).Select(File.ReadAllText).FirstOrDefault(s => s.Contains(m_strA)) : null;
             Assert.NotNull(strMail);
             Assert.Contains("Document Shared for Signing", strMail);
             Assert.Contains("/ElectronicSignatures/SignDocument?p=", strMail);

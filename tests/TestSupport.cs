@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Reflection;
+using MySql.Data.MySqlClient;
 
 namespace BackEnd.Tests
 {
@@ -30,6 +31,31 @@ namespace BackEnd.Tests
                 {
                     objField.SetValue(null, Activator.CreateInstance(objType, true));
                 }
+            }
+        }
+
+        // the maildir of the SMTP receiver (scripts/start-smtp.sh)
+        public static readonly string MailDir = Path.Combine(Environment.GetEnvironmentVariable("BACKEND_RUN")
+            ?? Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".run")), "mail", "new");
+
+        public static MySqlConnection fnOpenDb(string strName = "quatefendb")
+        {
+            MySqlConnection objConnection = new MySqlConnection(ConfigReader.ConfigReader.fnReadConnectionString(strName));
+            objConnection.Open();
+            return objConnection;
+        }
+
+        // inserts a row (values as @p0, @p1, ...) and gives its id
+        public static long fnInsert(string strSql, params object[] arrValues)
+        {
+            using (MySqlConnection objConnection = fnOpenDb())
+            using (MySqlCommand objCommand = new MySqlCommand(strSql + ";SELECT LAST_INSERT_ID();", objConnection))
+            {
+                for (int n = 0; n < arrValues.Length; n++)
+                {
+                    objCommand.Parameters.AddWithValue("@p" + n, arrValues[n]);
+                }
+                return Convert.ToInt64(objCommand.ExecuteScalar());
             }
         }
 
