@@ -60,7 +60,7 @@ namespace CollabService
 
                             var strRootFolder =
                                 CollabConstants.fnGetRootFolderPathFor(oDatabase.DatabaseNamespace.DatabaseName);
-                            var strRelativePath = oFileDoc.FullPath.TrimStart('\\');
+                            var strRelativePath = fnDiskPath(oFileDoc.FullPath.TrimStart('\\'));
 
                             var strFileLocation = string.Empty;
                             if (iIdentityType == 1)
@@ -80,7 +80,7 @@ namespace CollabService
                                     if (oFileStream.CanSeek)
                                     {
                                         var aBuffer = new byte[iChunkSize];
-                                        var iCalculatedOffset = (long)iChunkSize * iSequenceNumber;
+                                        var iCalculatedOffset = (long)iChunkSize * (iSequenceNumber - 1);
                                         if (oFileStream.Length > iCalculatedOffset)
                                             oFileStream.Seek(iCalculatedOffset, SeekOrigin.Begin);
                                         else

@@ -63,7 +63,7 @@ namespace CollabService
                         }
                         if (isAllowed)
                         {
-                            string strFileName = objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1);
+                            string strFileName = fnDiskPath(objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1));
                             string strRootFolderPath = CollabConstants.fnGetRootFolderPathFor(database.DatabaseNamespace.DatabaseName);
                             string strSourceFilePath = string.Empty;
 

@@ -54,7 +54,7 @@ namespace CollabService
                         if (updateResult.IsAcknowledged == true)
                         {
                             // Delete the file from the disk if it exists on the disk
-                            string strFileFullPath = fileReal.FullPath.Substring(1, fileReal.FullPath.Length - 1);
+                            string strFileFullPath = fnDiskPath(fileReal.FullPath.Substring(1, fileReal.FullPath.Length - 1));
                             string strRootFolderLocation = CollabConstants.fnGetRootFolderPathFor(mdDatabase.DatabaseNamespace.DatabaseName);
                             string strAbsolutePath = String.Empty;
                             if (intIdentityType == (int)KToken.Application_Access_Type.User)

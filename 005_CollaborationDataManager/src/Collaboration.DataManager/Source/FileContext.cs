@@ -238,7 +238,7 @@ namespace CollabService
                                                     .Where(@file => @file.Id == objPacketDoc.FileId).First();
                                                 var root = CollabConstants.fnGetRootFolderPathFor(objDatabase.DatabaseNamespace.DatabaseName);
                                                 var strgrp = objGroup.Name;
-                                                var path = objCurrentFile.FullPath.Substring(1, objCurrentFile.FullPath.Length - 1);
+                                                var path = fnDiskPath(objCurrentFile.FullPath.Substring(1, objCurrentFile.FullPath.Length - 1));
                                                 string filepath;
                                                 if(strgrp == "084c762f9bd04bc68ce56b2d344d2a99")
                                                     filepath = Path.Combine(root,strServer,"IndividualFiles", path);
@@ -305,8 +305,7 @@ namespace CollabService
                                                                         {
                                                                             var filePathToDelete = "";
                                                                             filePathToDelete = Path.Combine(root,
-                                                                                strServer, "History",
-                                                                                versionToDelete.FileCopyPath);
+                                                                                fnDiskPath(versionToDelete.FileCopyPath.TrimStart('\\', '/')));
                                                                             if (!string.IsNullOrEmpty(filePathToDelete))
                                                                             {
                                                                                 if (File.Exists(filePathToDelete))
@@ -544,7 +543,7 @@ namespace CollabService
                                         .Where(@file => @file.Id == objPacketDoc.FileId).First();
                                     var root = CollabConstants.fnGetRootFolderPathFor(objDatabase.DatabaseNamespace.DatabaseName);
                                     var strgrp = objGroup.Name;
-                                    var path = objCurrentFile.FullPath.Substring(1, objCurrentFile.FullPath.Length - 1);
+                                    var path = fnDiskPath(objCurrentFile.FullPath.Substring(1, objCurrentFile.FullPath.Length - 1));
                                     string filepath;
                                     if (strgrp == "084c762f9bd04bc68ce56b2d344d2a99")
                                         filepath = Path.Combine(root,strServer,"IndividualFiles", path);
@@ -617,8 +616,8 @@ namespace CollabService
                                                                      versionToDelete.Action == 1))
                                                                 {
                                                                     var filePathToDelete = "";
-                                                                    filePathToDelete = Path.Combine(root, strServer,
-                                                                        "History", versionToDelete.FileCopyPath);
+                                                                    filePathToDelete = Path.Combine(root,
+                                                                        fnDiskPath(versionToDelete.FileCopyPath.TrimStart('\\', '/')));
                                                                     if (!string.IsNullOrEmpty(filePathToDelete))
                                                                     {
                                                                         if (File.Exists(filePathToDelete))

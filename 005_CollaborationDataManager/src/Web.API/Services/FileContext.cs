@@ -140,7 +140,7 @@ namespace CollabService
                                         var groupsCollection = database.GetCollection<GroupDoc>("Groups");
                                         var parentGrp = Queryable.First(groupsCollection.AsQueryable().Where(grp => grp.Id == objFile.GroupId));
 
-                                        var cleanedPathOfTheGivenFile = objFile.FullPath.TrimStart('\\');
+                                        var cleanedPathOfTheGivenFile = fnDiskPath(objFile.FullPath.TrimStart('\\'));
                                         var targetPhysicalPathOfTheUploadedFile = string.Empty;
                                         if (parentGrp.Name == "084c762f9bd04bc68ce56b2d344d2a99")
                                         {
@@ -399,7 +399,7 @@ namespace CollabService
                             var groupsCollection = database.GetCollection<GroupDoc>("Groups");
                             var parentGrp = Queryable.First(groupsCollection.AsQueryable().Where(grp => grp.Id == objFile.GroupId));
 
-                            var cleanedPathOfTheGivenFile = objFile.FullPath.TrimStart('\\');
+                            var cleanedPathOfTheGivenFile = fnDiskPath(objFile.FullPath.TrimStart('\\'));
 
                             string destinationPath = string.Empty;
                             if (parentGrp.Name == "084c762f9bd04bc68ce56b2d344d2a99")

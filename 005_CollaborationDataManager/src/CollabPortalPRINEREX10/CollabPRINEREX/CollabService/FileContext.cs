@@ -36,7 +36,7 @@ namespace CollabService
                                 MongoClientSettings settings = CollabConstants.fnGetClientSettings(DBName);
                                 var client = new MongoClient(settings);
                                 var database = client.GetDatabase(DBName);
-                                string FilePath = file.FullPath.TrimStart('\\');
+                                string FilePath = fnDiskPath(file.FullPath.TrimStart('\\'));
                                 string rootfolderpath = CollabConstants.fnGetRootFolderPathFor(database.DatabaseNamespace.DatabaseName);
                                 string userFolder = string.Empty;
                                 if (IdentityType == 1) { userFolder = System.IO.Path.Combine(rootfolderpath, DomainId, "MyFolder"); actualPath = System.IO.Path.Combine(userFolder, FilePath); } else if (IdentityType == 0) { userFolder = System.IO.Path.Combine(rootfolderpath, DomainId, Identity, "MyFolder"); actualPath = System.IO.Path.Combine(userFolder, FilePath); }

@@ -61,7 +61,7 @@ namespace CollabService
                                 isFolder = true;
                             }
                             var intCurrentStatus = objOldFile.CurrentStatus;
-                            var fileFullPath = objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1);
+                            var fileFullPath = fnDiskPath(objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1));
                             var groupName = objFileGroup.Name;                            
                             var rootFolderPath = CollabConstants.fnGetRootFolderPathFor(database.DatabaseNamespace.DatabaseName);
                             var phyWholePath = string.Empty;
@@ -110,7 +110,7 @@ namespace CollabService
                                 isFileDeleted = true;
                                 //get all files and folders inside the folder
                                 //and mark them as deleted too.
-                                fileFullPath = objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1);
+                                fileFullPath = fnDiskPath(objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1));
                                 var objExistingFiles = fileCollection.AsQueryable()
                                             .Where(file => file.FullPath.ToLower().StartsWith(objOldFile.FullPath.ToLower())
                                             && file.GroupId == objOldFile.GroupId && file.CurrentStatus != 4).ToList();
@@ -119,7 +119,7 @@ namespace CollabService
                                 {
                                     if (!deleteFile.FullPath.EndsWith(@"\"))
                                     {
-                                        fileFullPath = deleteFile.FullPath.Substring(1, deleteFile.FullPath.Length - 1);
+                                        fileFullPath = fnDiskPath(deleteFile.FullPath.Substring(1, deleteFile.FullPath.Length - 1));
                                         phyWholePath = string.Empty;
                                         if (groupName == "084c762f9bd04bc68ce56b2d344d2a99")
                                             phyWholePath = System.IO.Path.Combine(rootFolderPath, strDomainId, "IndividualFiles", fileFullPath);
@@ -163,7 +163,7 @@ namespace CollabService
                                     for(int i = 0; i < folderPathDelete.Count; i++)
                                     {
                                         var deletedFolder = folderPathDelete[i];
-                                        fileFullPath = deletedFolder.FullPath.Substring(1, deletedFolder.FullPath.Length - 1);
+                                        fileFullPath = fnDiskPath(deletedFolder.FullPath.Substring(1, deletedFolder.FullPath.Length - 1));
                                         phyWholePath = string.Empty;
                                         if (groupName == "084c762f9bd04bc68ce56b2d344d2a99")
                                             phyWholePath = System.IO.Path.Combine(rootFolderPath, strDomainId, "IndividualFiles", fileFullPath);
@@ -171,7 +171,7 @@ namespace CollabService
                                             phyWholePath = System.IO.Path.Combine(rootFolderPath, strDomainId, "Collaboration", Common.fnGetPhysicalFolderPath(objFileGroup), fileFullPath);
                                         if (System.IO.Directory.Exists(phyWholePath))
                                         {
-                                            var strNewPath = phyWholePath.TrimEnd('\\') + "_" + deletedFolder.Id;
+                                            var strNewPath = phyWholePath.TrimEnd('\\', '/') + "_" + deletedFolder.Id;
                                             try
                                             {
                                                 if (!System.IO.Directory.Exists(strNewPath))

@@ -53,7 +53,7 @@ namespace CollabService
 								blnIsFolder = true;
 							}
 							int intOldStatus = (int)objOldFile.CurrentStatus;
-							string strRelativePath = objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1);
+							string strRelativePath = fnDiskPath(objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1));
 							string strWorkspaceName = objGroup.Name;
 							string strRootFolderPath = CollabConstants.fnGetRootFolderPathFor(database.DatabaseNamespace.DatabaseName);
 							string strPhysicalFileLocation = string.Empty;
@@ -143,7 +143,7 @@ namespace CollabService
 								blnIsOperationSuccess = true;
 								if (fnUndeletepath(parameters, out strError))
 								{
-									strRelativePath = objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1);
+									strRelativePath = fnDiskPath(objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1));
 									List<FileDoc> objAllSubFiles = collFiles.AsQueryable().Where(file => file.FullPath.ToLower().StartsWith(objOldFile.FullPath.ToLower())
 											&& file.GroupId == objOldFile.GroupId && file.CurrentStatus == (int)eCurrentStatus.Deleted).ToList();
 									List<FileDoc> objSubDeletedFolders = new List<FileDoc>();
@@ -158,7 +158,7 @@ namespace CollabService
 											for (int i = 0; i < objSubDeletedFoldersSequenced.Count; i++)
 											{
 												FileDoc deletedFolder = objSubDeletedFoldersSequenced[i];
-												strRelativePath = deletedFolder.FullPath.Substring(1, deletedFolder.FullPath.Length - 1);
+												strRelativePath = fnDiskPath(deletedFolder.FullPath.Substring(1, deletedFolder.FullPath.Length - 1));
 												strPhysicalFileLocation = string.Empty; ;
 												if (strWorkspaceName == "084c762f9bd04bc68ce56b2d344d2a99")
 													strPhysicalFileLocation = Path.Combine(strRootFolderPath
@@ -171,7 +171,7 @@ namespace CollabService
 														, "Collaboration"
 														, Common.fnGetPhysicalFolderPath(objGroup)
 														, strRelativePath);
-												string strPhysicalFolderLocationToUndelete = strPhysicalFileLocation.TrimEnd('\\') + "_" + deletedFolder.Id;
+												string strPhysicalFolderLocationToUndelete = strPhysicalFileLocation.TrimEnd('\\', '/') + "_" + deletedFolder.Id;
 												if (Directory.Exists(strPhysicalFolderLocationToUndelete))
 												{
 													try
@@ -224,7 +224,7 @@ namespace CollabService
 									{
 										if (!deleteFile.FullPath.EndsWith("\\"))
 										{
-											strRelativePath = deleteFile.FullPath.Substring(1, deleteFile.FullPath.Length - 1);
+											strRelativePath = fnDiskPath(deleteFile.FullPath.Substring(1, deleteFile.FullPath.Length - 1));
 											strPhysicalFileLocation = string.Empty;
 											if (strWorkspaceName == "084c762f9bd04bc68ce56b2d344d2a99")
 												strPhysicalFileLocation = Path.Combine(strRootFolderPath

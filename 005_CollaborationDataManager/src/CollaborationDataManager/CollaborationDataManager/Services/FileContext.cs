@@ -111,7 +111,7 @@ namespace CollabService
                                                          select grp).First();
 
                                 string strGroupName = currentGroup.Name;
-                                String FilePath = objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1);
+                                String FilePath = fnDiskPath(objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1));
 
                                 string rootpath = CollabConstants.fnGetRootFolderPathFor(dbSettings.DatabaseNamespace.DatabaseName);
                                 string strOldPath = string.Empty;
@@ -120,12 +120,12 @@ namespace CollabService
                                 if (strGroupName == "084c762f9bd04bc68ce56b2d344d2a99")
                                 {
                                     strOldPath = Path.Combine(rootpath, strDomainId, @"IndividualFiles", FilePath);
-                                    strNewPhysicalPath = Path.Combine(rootpath, strDomainId, @"IndividualFiles", Common.fnGetPhysicalFolderPath(currentGroup), FilePath);
+                                    strNewPhysicalPath = Path.Combine(rootpath, strDomainId, @"IndividualFiles", fnDiskPath(strNewPath.TrimStart(new char[] { '\\' })));
                                 }
                                 else//Collaboration
                                 {
                                     strOldPath = Path.Combine(rootpath, strDomainId, @"Collaboration", Common.fnGetPhysicalFolderPath(currentGroup), FilePath);
-                                    strNewPhysicalPath = Path.Combine(rootpath, strDomainId, @"Collaboration", Common.fnGetPhysicalFolderPath(currentGroup), strNewPath.TrimStart(new char[] { '\\' }));
+                                    strNewPhysicalPath = Path.Combine(rootpath, strDomainId, @"Collaboration", Common.fnGetPhysicalFolderPath(currentGroup), fnDiskPath(strNewPath.TrimStart(new char[] { '\\' })));
                                 }
 
                                     try
@@ -161,19 +161,19 @@ namespace CollabService
 
 
                                     bool blnIsPhysicalDirectoryRenameSuccess = false;
-                                    FilePath = objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1);
+                                    FilePath = fnDiskPath(objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1));
                                     strOldPath = string.Empty;
                                     strNewPhysicalPath = string.Empty;
 
                                     if (strGroupName == "084c762f9bd04bc68ce56b2d344d2a99")
                                     {
                                         strOldPath = Path.Combine(rootpath, strDomainId, @"IndividualFiles", FilePath);
-                                        strNewPhysicalPath = Path.Combine(rootpath, strDomainId, @"IndividualFiles", Common.fnGetPhysicalFolderPath(currentGroup), FilePath);
+                                        strNewPhysicalPath = Path.Combine(rootpath, strDomainId, @"IndividualFiles", fnDiskPath(strNewPath.TrimStart(new char[] { '\\' })));
                                     }
                                     else//Collaboration
                                     {                                        
                                         strOldPath = Path.Combine(rootpath, strDomainId, @"Collaboration", Common.fnGetPhysicalFolderPath(currentGroup), FilePath);
-                                        strNewPhysicalPath = Path.Combine(rootpath, strDomainId, @"Collaboration", Common.fnGetPhysicalFolderPath(currentGroup), strNewPath.TrimStart(new char[] { '\\' }));
+                                        strNewPhysicalPath = Path.Combine(rootpath, strDomainId, @"Collaboration", Common.fnGetPhysicalFolderPath(currentGroup), fnDiskPath(strNewPath.TrimStart(new char[] { '\\' })));
                                     }
 
                                     if (Directory.Exists(strOldPath))

@@ -78,7 +78,7 @@ namespace CollabService
                                 objIsFolder = true;
                             }
                             var oldStatus = objFile.CurrentStatus;
-                            var filePath = objFile.FullPath.Substring(1, objFile.FullPath.Length - 1);
+                            var filePath = fnDiskPath(objFile.FullPath.Substring(1, objFile.FullPath.Length - 1));
 
                             string strGroupDocId = group.Name;
 
@@ -135,7 +135,7 @@ namespace CollabService
                             else
                             {
                                 bDone = true;
-                                filePath = objFile.FullPath.Substring(1, objFile.FullPath.Length - 1);
+                                filePath = fnDiskPath(objFile.FullPath.Substring(1, objFile.FullPath.Length - 1));
                                 var deleteFiles = files.AsQueryable().Where(file => file.FullPath.ToLower().StartsWith(objFile.FullPath.ToLower()) && file.GroupId == objFile.GroupId && file.CurrentStatus != 4).ToList();
                                 var deleteFolders = new List<FileDoc>();
 
@@ -145,7 +145,7 @@ namespace CollabService
 
                                     if (!deleteFile.FullPath.EndsWith(@"\"))
                                     {
-                                        filePath = deleteFile.FullPath.Substring(1, deleteFile.FullPath.Length - 1);
+                                        filePath = fnDiskPath(deleteFile.FullPath.Substring(1, deleteFile.FullPath.Length - 1));
                                         strPath = string.Empty;
                                         if (strGroupDocId == "084c762f9bd04bc68ce56b2d344d2a99")
                                             strPath = Path.Combine(rootfolderpath, strDomainId, "IndividualFiles", filePath);
@@ -204,7 +204,7 @@ namespace CollabService
                                     for (int nIndex = 0; nIndex < sortedFolders.Count; nIndex++)
                                     {
                                         var deletedFolder = sortedFolders[nIndex];
-                                        filePath = deletedFolder.FullPath.Substring(1, deletedFolder.FullPath.Length - 1);
+                                        filePath = fnDiskPath(deletedFolder.FullPath.Substring(1, deletedFolder.FullPath.Length - 1));
                                         strPath = string.Empty;
                                         if (strGroupDocId == "084c762f9bd04bc68ce56b2d344d2a99")
                                             strPath = Path.Combine(rootfolderpath, strDomainId, "IndividualFiles", filePath);
@@ -216,7 +216,7 @@ namespace CollabService
                                         if (Directory.Exists(strPath))
                                         {
 
-                                            var newPath = strPath.TrimEnd('\\') + "_" + deletedFolder.Id;
+                                            var newPath = strPath.TrimEnd('\\', '/') + "_" + deletedFolder.Id;
 
                                             try
                                             {
