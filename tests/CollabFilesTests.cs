@@ -161,15 +161,18 @@ namespace BackEnd.Tests
         public void UpdateFileVersionsHashStatusAndTransactions()
         {
             Domain d = new Domain();
-            string strId = fnId(d.fnAdd("\\u\\a.bin", fnBytes(1800, 3)));
+            JObject joAdd = d.fnAdd("\\u\\a.bin", fnBytes(1800, 3));
+            string strId = fnId(joAdd), strFirstCopy = d.Root + ((string)joAdd["Data"]["Transactions"][0]["FileCopyPath"]).Replace('\\', '/');
+            Assert.True(File.Exists(strFirstCopy));
             string strDisk = Path.Combine(d.Folder, "u", "a.bin");
             byte[] aNew = fnBytes(2200, 4);
-            JObject joNew = fnUpdate(d, strId, aNew, WRITER);
+            JObject joNew = fnUpdate(d, strId, aNew, WRITER, "2", new { VersionCount = 1 });
             fnOk(joNew);
             Assert.Equal(2, (int)joNew["Data"]["CurrentVersion"]);
             Assert.Equal(aNew, File.ReadAllBytes(strDisk));
             string strCopy = (string)joNew["Data"]["Transactions"].Last["FileCopyPath"];
             Assert.Equal(aNew, File.ReadAllBytes(d.Root + strCopy.Replace('\\', '/')));
+            Assert.False(File.Exists(strFirstCopy));
             // AutoSave (from a server path): the file and its hash and size, no new version
             string strSource = Path.Combine(d.Root, "v3.txt");
             File.WriteAllText(strSource, "third");
@@ -314,6 +317,20 @@ namespace BackEnd.Tests
                 jo["Data"].Select(f => (string)f["FullPath"]).OrderBy(s => s, StringComparer.Ordinal));
             Assert.Equal("in sub/two.txt", File.ReadAllText(Path.Combine(d.Folder, "z", "pack", "sub", "two.txt")));
             fnRefused(d.fnRun("unzip_file", new { Identity = OWNER, FileId = strZip }));
+        }
+
+        [Fact]
+        public void DispatcherRulesAndRefusals()
+        {
+            Domain d = new Domain();
+            fnRefused(d.fnRun("get_list", new { DomainId = "nosettings" + d.Id, Identity = OWNER, FileType = "2", Path = "\\" }));
+            Assert.Equal("Invalid command", (string)d.fnRun("get_list", new { Identity = OWNER, FileType = 1, Path = "\\" }, true)["Message"]);
+            Assert.Equal("Invalid command", (string)d.fnRun("no_such_command", new { Identity = OWNER, FileType = "2" })["Message"]);
+            fnRefused(d.fnAdd("", null));
+            fnRefused(d.fnAdd("\\x.bin", null, "2", READER));
+            fnRefused(d.fnAdd("\\x.bin", null, "2", "stranger@"));
+            fnOk(d.fnAdd("\\x.bin", fnBytes(10, 1)));
+            fnRefused(d.fnAdd("\\x.bin", null));
         }
     }
 }
