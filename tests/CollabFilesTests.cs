@@ -320,6 +320,23 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void IndividualWorkspaceFilesLiveInIndividualFiles()
+        {
+            Domain d = new Domain();
+            d.GroupId = d.fnAddGroup(CollabConstants.INDIVIDUAL_GROUP_NAME);
+            string strFolder = Path.Combine(d.Root, d.Id, "IndividualFiles");
+            byte[] aData = fnBytes(1300, 17);
+            string strId = fnId(d.fnAdd("\\i\\a.bin", aData));
+            Assert.Equal(aData, File.ReadAllBytes(Path.Combine(strFolder, "i", "a.bin")));
+            fnRefused(d.fnAdd("\\i\\a.bin", null));
+            fnOk(d.fnRun("rename_file", new { Identity = OWNER, FileId = strId, NewPath = "\\i\\b.bin" }));
+            Assert.Equal(aData, File.ReadAllBytes(Path.Combine(strFolder, "i", "b.bin")));
+            string strDest = Path.Combine(d.Root, "copy.bin");
+            fnOk(d.fnRun("make_temp_copy", new { Identity = OWNER, FileId = strId, Destination = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(strDest)) }));
+            Assert.Equal(aData, File.ReadAllBytes(strDest));
+        }
+
+        [Fact]
         public void DispatcherRulesAndRefusals()
         {
             Domain d = new Domain();

@@ -71,7 +71,7 @@ namespace CollabService
                                     var database = client.GetDatabase(databaseName);
                                     var groups = database.GetCollection<GroupDoc>("Groups");
                                     var grp = groups.AsQueryable().Where(grp1 => grp1.Id == objFile.GroupId).First();
-                                    string strFullPath = fnDiskPath(objFile.FullPath.Trim('\\'));
+                                    string strFullPath = objFile.FullPath.TrimStart('\\');
                                     string strRootFolderPath = CollabConstants.fnGetRootFolderPathFor(database.DatabaseNamespace.DatabaseName);
                                     string strGroupName = grp.Name;
                                     if (!grp.Owner.Equals(strIdentity, StringComparison.OrdinalIgnoreCase))
@@ -195,7 +195,7 @@ namespace CollabService
 
                                         }
 
-                                        physicalPath = Path.Combine(strRootFolderPath, strDomainId, "Collaboration", CollaborationDataManager.CollabService.Common.fnGetPhysicalFolderPath(grp), strFullPath);
+                                        physicalPath = fnGetCollabPhysicalPath(strRootFolderPath, strDomainId, grp, objFile.FullPath);
                                         bool isAlreadyExist = false;
                                         if (isDirectory)
                                         {

@@ -63,13 +63,13 @@ namespace CollabService
                         }
                         if (isAllowed)
                         {
-                            string strFileName = fnDiskPath(objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1));
+                            string strFileName = objOldFile.FullPath.Substring(1, objOldFile.FullPath.Length - 1);
                             string strRootFolderPath = CollabConstants.fnGetRootFolderPathFor(database.DatabaseNamespace.DatabaseName);
                             string strSourceFilePath = string.Empty;
 
                             #region fnGetPhysicalFolderPath
 
-                            strSourceFilePath = Path.Combine(strRootFolderPath, strDomain, "Collaboration", CollaborationDataManager.CollabService.Common.fnGetPhysicalFolderPath(objGroup), strFileName);
+                            strSourceFilePath = fnGetCollabPhysicalPath(strRootFolderPath, strDomain, objGroup, objOldFile.FullPath);
 
                             #endregion
 
