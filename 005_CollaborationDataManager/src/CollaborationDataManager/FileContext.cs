@@ -195,7 +195,7 @@ namespace CollabService
 
                                         }
 
-                                        physicalPath = Path.Combine(strRootFolderPath, strDomainId, "Collaboration", CollaborationDataManager.CollabService.Common.fnGetPhysicalFolderPath(grp), strFullPath);
+                                        physicalPath = fnGetCollabPhysicalPath(strRootFolderPath, strDomainId, grp, objFile.FullPath);
                                         bool isAlreadyExist = false;
                                         if (isDirectory)
                                         {

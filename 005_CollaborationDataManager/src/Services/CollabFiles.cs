@@ -69,7 +69,7 @@ namespace CollabService
 
                             #region fnGetPhysicalFolderPath
 
-                            strSourceFilePath = Path.Combine(strRootFolderPath, strDomain, "Collaboration", CollaborationDataManager.CollabService.Common.fnGetPhysicalFolderPath(objGroup), strFileName);
+                            strSourceFilePath = fnGetCollabPhysicalPath(strRootFolderPath, strDomain, objGroup, objOldFile.FullPath);
 
                             #endregion
 
