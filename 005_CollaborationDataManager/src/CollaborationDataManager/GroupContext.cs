@@ -89,7 +89,7 @@ namespace CollabService
                                                         FileDoc fd = lstFiles[i];
                                                         if (!fd.FullPath.EndsWith("\\") && fd.CurrentStatus != 4)
                                                         {
-                                                            string strFileName = fd.FullPath.Substring(1, fd.FullPath.Length - 1);
+                                                            string strFileName = fd.FullPath.Substring(1, fd.FullPath.Length - 1).Replace('\\', Path.DirectorySeparatorChar);
                                                             string strRootFolder = CollabConstants.fnGetRootFolderPathFor(oMongoDatabase.DatabaseNamespace.DatabaseName);
                                                             string strFilePath = string.Empty;
                                                             if (groupDoc.Name == "084c762f9bd04bc68ce56b2d344d2a99")
@@ -135,7 +135,7 @@ namespace CollabService
                                                             FileDoc fd = finalFolders[i];
                                                             if (fd.FullPath.EndsWith("\\") && fd.CurrentStatus != 4)
                                                             {
-                                                                string strFolderName = fd.FullPath.Substring(1, fd.FullPath.Length - 1);
+                                                                string strFolderName = fd.FullPath.Substring(1, fd.FullPath.Length - 2).Replace('\\', Path.DirectorySeparatorChar);
                                                                 string strRootFolder = CollabConstants.fnGetRootFolderPathFor(oMongoDatabase.DatabaseNamespace.DatabaseName);
                                                                 string strFolderPath = string.Empty;
                                                                 if (groupDoc.Name == "084c762f9bd04bc68ce56b2d344d2a99")

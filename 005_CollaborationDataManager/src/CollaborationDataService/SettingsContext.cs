@@ -65,7 +65,7 @@ namespace CollabService
                         string strActaulDbName = string.Empty;
                         if (nIdentityType == 1)
                             strActaulDbName = "individual_users_db";
-                        else if(nIdentityType == 0)
+                        else if(nIdentityType == 0 || nIdentityType == 2)
                             strActaulDbName = strDomainId.Replace('.', '_');
 
                         SettingDoc newSettingDoc = fnGetNewSettingWithDefaultValue(strActaulDbName, strRootFolder);
@@ -75,7 +75,7 @@ namespace CollabService
                     string strDomainName = string.Empty;
                     if (nIdentityType == 1)
                         strDomainName = "individual_users_db";
-                    else if (nIdentityType == 0)
+                    else if (nIdentityType == 0 || nIdentityType == 2)
                         strDomainName = strDomainId.Replace('.', '_');
 
 
@@ -143,7 +143,7 @@ namespace CollabService
                     string strActaulDbName = string.Empty;
                     if (nIdentityType == 1)
                         strActaulDbName = "individual_users_db";
-                    else if (nIdentityType == 0)
+                    else if (nIdentityType == 0 || nIdentityType == 2)
                         strActaulDbName = strDomainId.Replace('.', '_');
 
                     if (!string.IsNullOrEmpty(strActaulDbName))
@@ -156,7 +156,7 @@ namespace CollabService
                         }
                         else if (foundSettings.Count() == 0)
                         {
-                            objReturn = new ReturnObject(false, null, LocalString.DllLocalization.Settings_not_available_for_this_domain + ", " + LocalString.DllLocalization.Domain + strDomainId);
+                            objReturn = new ReturnObject(false, LocalString.DllLocalization.Settings_not_available_for_this_domain + ", " + LocalString.DllLocalization.Domain + strDomainId, null);
                             KHelper.fnCaptureInfoToLogs(this.GetType().FullName + Environment.NewLine + MethodBase.GetCurrentMethod().ToString()
                                + Environment.NewLine + "Settings not available for this domain" + Environment.NewLine + parameters, false, "");
                         }

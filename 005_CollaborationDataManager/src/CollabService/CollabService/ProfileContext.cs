@@ -81,7 +81,7 @@ namespace CollaborationDataManager.CollabService
                                 string strDBNames = string.Empty;
                                 if (accountType == AccountType.PublicAccount)
                                     strDBNames = "individual_users_db";
-                                else if (accountType == AccountType.CorporateAccount)
+                                else if (accountType == AccountType.CorporateAccount || identityType == 2)
                                     strDBNames = domain.Replace('.', '_');
                                 
                                 var mongoClientSetting = CollabConstants.fnGetClientSettings(strDBNames);
@@ -181,7 +181,7 @@ namespace CollaborationDataManager.CollabService
 
                                 string strDBNames = string.Empty;
                                 if (accountType == AccountType.PublicAccount)                                       strDBNames = "individual_users_db";
-                                else if (accountType == AccountType.CorporateAccount)
+                                else if (accountType == AccountType.CorporateAccount || identityType == 2)
                                     strDBNames = domain.Replace('.', '_');
 
                                 var mongoClientSetting = CollabConstants.fnGetClientSettings(strDBNames);

@@ -539,7 +539,7 @@ namespace CollabService
                         string strDomainNameTemp = string.Empty;
                         if (iIdentityType == 1)
                             strDomainNameTemp = "individual_users_db";
-                        else if (iIdentityType == 0)
+                        else if (iIdentityType == 0 || iIdentityType == 2)
                             strDomainNameTemp = strDomainName.Replace('.', '_');
                        
                         MongoClientSettings _setting = CollabConstants.fnGetClientSettings(strDomainNameTemp);

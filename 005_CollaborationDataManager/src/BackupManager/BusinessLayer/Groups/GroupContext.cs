@@ -124,8 +124,8 @@ namespace CollabService
                     List<string> lstfolder = new List<string>();
                     try
                     {
-                        bUpdateAll = objParameters.update_all_files;
-                        folder_path = objParameters.folder_path;
+                        bUpdateAll = objParameters.update_all_files ?? false;
+                        folder_path = objParameters.folder_path ?? "";
                         folder_path = KHelper.fnConvertFromBase64ForUTF8(folder_path);
                         string updateids = objParameters.updateids;
                         if (!string.IsNullOrEmpty(updateids))

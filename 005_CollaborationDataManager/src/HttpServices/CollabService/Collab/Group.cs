@@ -82,7 +82,7 @@ namespace CollabService
                                 if (IsMemberReviewer)
                                 {
                                     List<FileDoc> objRetFiles = new List<FileDoc>();
-                                    objRetFiles = FileCollection.AsQueryable().Where(file => file.GroupId == group.Id && file.Id == strFileId && file.FileType == 2 && file.review_status == 1 && file.CurrentStatus != (int)eCurrentStatus.SoftDeleted).ToList();
+                                    objRetFiles = FileCollection.AsQueryable().Where(file => file.GroupId == group.Id && (string.IsNullOrEmpty(strFileId) || file.Id == strFileId) && file.FileType == 2 && file.review_status == 1 && file.CurrentStatus != (int)eCurrentStatus.SoftDeleted).ToList();
 
                                     for (int i = 0; i < objRetFiles.Count; i++)
                                     {
@@ -113,7 +113,7 @@ namespace CollabService
                                 else
                                 {
                                     List<FileDoc> objRetFiles = new List<FileDoc>();
-                                    objRetFiles = FileCollection.AsQueryable().Where(file => file.GroupId == group.Id && file.Id == strFileId && file.FileType == 2 && file.CurrentStatus != (int)eCurrentStatus.SoftDeleted).ToList();
+                                    objRetFiles = FileCollection.AsQueryable().Where(file => file.GroupId == group.Id && (string.IsNullOrEmpty(strFileId) || file.Id == strFileId) && file.FileType == 2 && file.CurrentStatus != (int)eCurrentStatus.SoftDeleted).ToList();
                                     objRet = new ReturnObject(true, "", objRetFiles);
                                 }
                             }
