@@ -85,11 +85,19 @@ namespace BackEnd.Tests
         {
             string strOwner = fnId("alice"), strMember = fnId("carl");
             JObject objAdd = fnAdd("Plans", strOwner, "bob-" + m_strRun + "@grp-b.test", strMember);
-            JObject objAdd2 = fnAdd("Notes", strOwner, strMember);
+            // e-mail attributes given with the workspace's public key are stored secured (GXK)
+            string strKey;
+            using (var objRSA = new System.Security.Cryptography.RSACryptoServiceProvider(1024))
+            {
+                strKey = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(objRSA.ToXmlString(false)));
+            }
+            JObject objAdd2 = fnRun("group", "add_group", new { IdentityType = 0, DomainId = D, Group = new { Name = "Notes-" + m_strRun, Owner = strOwner, KeyGXK = "gxk-key",
+                email_attributes = "{\"cc\":\"x@grp-a.test\"}", EncryptionKey = strKey, MemberRights = fnMembers(strMember) } });
             Assert.True((bool)objAdd["Status"], objAdd.ToString());
             Assert.True((bool)objAdd2["Status"], objAdd2.ToString());
             Assert.True(Directory.Exists(fnFolder((JObject)objAdd["Data"])));
             Assert.True(Directory.Exists(fnFolder((JObject)objAdd2["Data"])));
+            Assert.True(KHelperFunctions.KValidation.ValidateGXK((string)objAdd2["Data"]["email_attributes"]));
             string strId = (string)objAdd["Data"]["Id"];
 
             Assert.Equal(new[] { "Notes-" + m_strRun, "Plans-" + m_strRun }, fnRun("group", "get_groups", fnWho(strMember))["Data"].Select(g => (string)g["Name"]).OrderBy(s => s));
