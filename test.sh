@@ -11,4 +11,10 @@ dotnet build BackEnd.sln -nologo -v q
 for strScript in scripts/start-*.sh; do
     [ -e "$strScript" ] && bash "$strScript"
 done
-dotnet test BackEnd.sln --no-build -nologo "$@"
+set +e
+dotnet test BackEnd.sln --no-build -nologo "$@" | tee "$BACKEND_RUN/test.log"
+nStatus=${PIPESTATUS[0]}
+set -e
+# the closing line: N passed, N failed
+sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\).*/\2 passed, \1 failed/p' "$BACKEND_RUN/test.log"
+exit $nStatus
