@@ -5,7 +5,6 @@
 // from the user of the service's WebCredentials (who also authenticates, when the server offers it).
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Net;
 using System.Net.Mail;
 
@@ -56,7 +55,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public void Send()
         {
-            string strPort = ConfigurationManager.AppSettings["exchange_smtp_port"];
+            string strPort = ConfigReader.ConfigReader.fnReadWebConfigData("exchange_smtp_port");
             using (MailMessage objMsg = new MailMessage())
             using (SmtpClient objSmtp = new SmtpClient(m_objService.Url.Host, string.IsNullOrEmpty(strPort) ? 25 : Convert.ToInt32(strPort)))
             {

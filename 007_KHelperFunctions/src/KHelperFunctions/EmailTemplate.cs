@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using MySql.Data.MySqlClient;
 
@@ -58,7 +57,7 @@ namespace KHelperFunctions
                     string strData = ConfigReader.ConfigReader.DecryptText(File.ReadAllText(strFile), "<TEMPLATE_ENCRYPTION_KEY>");
                     using (MemoryStream objStream = new MemoryStream(Convert.FromBase64String(strData)))
                     {
-                        BinaryFormatter objFormatter = new BinaryFormatter { Binder = new TemplateBinder() };
+                        BinaryFormatter objFormatter = new BinaryFormatter { Binder = new KMailManager.EmailTemplatesBinder() };
                         return (EmailTemplates)objFormatter.Deserialize(objStream);
                     }
                 }
@@ -71,16 +70,5 @@ namespace KHelperFunctions
             return null;
         }
 
-        private sealed class TemplateBinder : SerializationBinder
-        {
-            public override Type BindToType(string strAssemblyName, string strTypeName)
-            {
-                if (strTypeName == typeof(EmailTemplates).FullName)
-                {
-                    return typeof(EmailTemplates);
-                }
-                throw new SerializationException("Unexpected type in mail template: " + strTypeName);
-            }
-        }
     }
 }

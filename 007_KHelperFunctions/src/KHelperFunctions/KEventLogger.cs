@@ -57,7 +57,7 @@ namespace KHelperFunctions
             KHelper.fnCaptureLogsToModuleFile("[" + fnGetLevelName(nSeverity) + "] " + strMessage, "Events");
         }
 
-        private static string fnGetLevelName(int nSeverity)
+        internal static string fnGetLevelName(int nSeverity)
         {
             return nSeverity == ERROR ? "ERROR" : nSeverity == WARNING ? "WARNING" : "INFO";
         }

@@ -66,7 +66,7 @@ namespace KHelperFunctions
 
         public static string fnConvertFromBase64(string strData)
         {
-            return Encoding.UTF8.GetString(Convert.FromBase64String(strData));
+            return KZip.fnConvertFromBase64(strData);
         }
 
         /// <summary>
@@ -110,9 +110,7 @@ namespace KHelperFunctions
         /// </summary>
         public static string Decrypt(string strCipher, string strKey)
         {
-            string strPlain = "";
-            SymmIOS.Decrypt(strCipher, string.IsNullOrEmpty(strKey) ? Constants.IOSEXCHANGE : strKey, out strPlain);
-            return strPlain;
+            return ConfigReader.ConfigReader.DecryptText(strCipher, strKey);
         }
 
         /// <summary>

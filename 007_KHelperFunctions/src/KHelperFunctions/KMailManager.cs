@@ -1832,7 +1832,7 @@ namespace KHelperFunctions
             return strTemplate;
         }
 
-        private sealed class EmailTemplatesBinder : SerializationBinder
+        internal sealed class EmailTemplatesBinder : SerializationBinder
         {
             public override Type BindToType(string assemblyName, string typeName)
             {

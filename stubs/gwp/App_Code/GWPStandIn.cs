@@ -1,5 +1,5 @@
 // Stand-in for the maker's GWP, Secure and GMS SOAP services (sign-in, keys, configuration), which are not in the
-// repository. GWPService.asmx, GWPSecureService.asmx and GMService.asmx (hosted by xsp4, scripts/start-gwp.sh) hand
+// repository. GWPService.asmx, GWPSecureService.asmx and GMService.asmx (hosted by GWPHost.cs, scripts/start-gwp.sh) hand
 // fnExecuteCommand here. It answers only the object/command pairs the project's code sends, from gwp-data.xml, with the
 // project's KSecure (bin/BackEnd.dll), in the envelope KCommEventArgs reads: <gwp|gms><result/><message/><data/></...>,
 // the data plain, IOS-encrypted (<gwp><response/></gwp>) or token-secured (<gwp><name/><token/><response/></gwp>).

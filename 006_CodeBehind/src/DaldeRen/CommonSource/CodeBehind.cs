@@ -14,9 +14,8 @@ namespace DaldeRen
         /// <summary>Logs the message at the level; with an exception, its type and (bStackTrace) its stack trace.</summary>
         public static void fnLogToFile(string strMessage, int nLevel, Exception ex = null, bool bStackTrace = true)
         {
-            string strLevel = nLevel == ERROR ? "ERROR" : nLevel == KEventLogger.WARNING ? "WARNING" : "INFO";
             string strException = ex == null ? "" : " | " + ex.GetType().FullName + (bStackTrace ? Environment.NewLine + ex.StackTrace : "");
-            KHelper.fnCaptureLogsToModuleFile("[" + strLevel + "] " + strMessage + strException, "CodeBehind");
+            KHelper.fnCaptureLogsToModuleFile("[" + KEventLogger.fnGetLevelName(nLevel) + "] " + strMessage + strException, "CodeBehind");
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using KHelperFunctions;
 
 namespace DaldeRen
@@ -38,7 +37,7 @@ namespace DaldeRen
 
         public static bool IsValidEmailAddress(string strEmail)
         {
-            return !string.IsNullOrEmpty(strEmail) && Regex.IsMatch(strEmail.Trim(), @"^[^@\s]+@[^@\s]+\.[^@\s]+$");
+            return KValidation.ValidateEmail(strEmail == null ? null : strEmail.Trim());
         }
     }
 }
